@@ -37,7 +37,7 @@ namespace Torretra.MWS.Server.Data
         public const int ErrorDeadLockNumber = 1205;
         public const int MaxDeadLockRepeat = 5;
         private const int TimerInterval_ms = 30000;
-        private const string SQL_DIR = @"Config\SQL";
+        private static readonly string SQL_DIR = Path.Combine("Config", "SQL");
 
         private string m_ServerName;
 		private string m_DatabaseName;

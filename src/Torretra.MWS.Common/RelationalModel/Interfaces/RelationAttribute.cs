@@ -1,0 +1,27 @@
+namespace Torretra.MWS.Common.RelationalModel.Interfaces
+{
+	/// <summary>
+	/// A pair of attributes joining a related class (1) to its parent (2).
+	/// </summary>
+	public class RelationAttribute
+	{
+		private readonly string classAttributeName1;
+		private readonly string classAttributeName2;
+
+		public RelationAttribute(string classAttributeName1, string classAttributeName2)
+		{
+			this.classAttributeName1 = classAttributeName1;
+			this.classAttributeName2 = classAttributeName2;
+		}
+
+		public string ClassAttributeName1
+		{
+			get { return classAttributeName1; }
+		}
+
+		public string ClassAttributeName2
+		{
+			get { return classAttributeName2; }
+		}
+	}
+}
