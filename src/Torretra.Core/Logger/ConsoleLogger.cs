@@ -3,13 +3,14 @@ using System;
 namespace Torretra.Core.Logger
 {
 	/// <summary>
-	/// Writes each entry to the console's error stream: time, level, sender type and message.
+	/// Writes each entry to the console's error stream: time, level, sender type (the sender itself when it is a Type) and message.
 	/// </summary>
 	internal sealed class ConsoleLogger : ILogger
 	{
 		private static void Write(string level, object sender, string message)
 		{
-			Console.Error.WriteLine("{0:HH:mm:ss.fff} {1} [{2}] {3}", DateTime.Now, level, sender == null ? "-" : sender.GetType().Name, message);
+			Type type = sender as Type ?? (sender == null ? null : sender.GetType());
+			Console.Error.WriteLine("{0:HH:mm:ss.fff} {1} [{2}] {3}", DateTime.Now, level, type == null ? "-" : type.Name, message);
 		}
 
 		public void LogMsg(object sender, string message)
