@@ -21,10 +21,7 @@ namespace Backend.Tests
 			server.Start();
 			ConfigFile = Path.Combine(folder, "Torretra.MWS.config");
 			string source = "127.0.0.1," + server.Port;
-			File.WriteAllText(ConfigFile, "<configuration><appSettings>"
-				+ "<add key=\"HosInstalled\" value=\"false\"/><add key=\"SVR_Database_Username\" value=\"sa\"/>"
-				+ "</appSettings><connectionStrings><add name=\"Connection_Default\" connectionString=\"Data Source=" + source
-				+ ";Initial Catalog=torretra;User ID=sa;Password=x;\"/></connectionStrings></configuration>");
+			File.WriteAllText(ConfigFile, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Torretra.MWS.config")).Replace("127.0.0.1,14330", source));
 			Global = Global.GetInstance();
 			Global.Start(ConfigFile);
 		}
