@@ -1315,7 +1315,7 @@ namespace Torretra.MWS.Server.Data
             return (IClassDataProvider)((BaseNetFactory)this.dataProviderFactory).GetNetObjectCashed(
                                                     typeof(SqlDataProvider),
                                                      id,
-                                                    className+"!"+available+"!"+filter,
+                                                    name,
                                                     available,
                                                     tableOrView,
                                                     filter,
