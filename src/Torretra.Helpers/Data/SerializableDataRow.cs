@@ -1,16 +1,17 @@
-using System;
 using System.Data;
 
 namespace Torretra.Helpers.Data
 {
 	/// <summary>
-	/// Makes a DataRow that can travel on its own.
+	/// Makes a DataRow that can travel on its own: a copy in a table of its own.
 	/// </summary>
 	public static class SerializableDataRow
 	{
 		public static DataRow MakeSerializable(DataRow row)
 		{
-			throw new NotImplementedException("Folder tree (J15)");
+			DataTable table = row.Table.Clone();
+			table.ImportRow(row);
+			return table.Rows[0];
 		}
 	}
 }

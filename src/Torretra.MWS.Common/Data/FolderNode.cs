@@ -1,35 +1,36 @@
-using System;
+using System.Globalization;
+using System.Xml;
 
 namespace Torretra.MWS.Common.Data
 {
 	/// <summary>
-	/// A folder of the configured folder tree.
+	/// A folder of the configured folder tree: a &lt;Folder id accessLevel dbFolderType description&gt; element.
 	/// </summary>
 	public class FolderNode
 	{
-		public string ID
+		internal FolderNode(XmlElement element, int parentId)
 		{
-			get { throw new NotImplementedException("Folder tree (J15)"); }
+			ID = element.GetAttribute("id");
+			ParentId = parentId;
+			AccessLevel = Number(element, "accessLevel");
+			DBFolderType = Number(element, "dbFolderType");
+			Description = element.GetAttribute("description");
 		}
 
-		public int ParentId
-		{
-			get { throw new NotImplementedException("Folder tree (J15)"); }
-		}
+		public string ID { get; }
 
-		public int AccessLevel
-		{
-			get { throw new NotImplementedException("Folder tree (J15)"); }
-		}
+		public int ParentId { get; }
 
-		public int DBFolderType
-		{
-			get { throw new NotImplementedException("Folder tree (J15)"); }
-		}
+		public int AccessLevel { get; }
 
-		public string Description
+		public int DBFolderType { get; }
+
+		public string Description { get; }
+
+		private static int Number(XmlElement element, string name)
 		{
-			get { throw new NotImplementedException("Folder tree (J15)"); }
+			string value = element.GetAttribute(name);
+			return value.Length == 0 ? 0 : int.Parse(value, CultureInfo.InvariantCulture);
 		}
 	}
 }

@@ -5,28 +5,23 @@ using Torretra.MWS.Common.Interfaces;
 namespace Torretra.MWS.Common.Data
 {
 	/// <summary>
-	/// A folder of a user's folder tree: its row and its configured node.
+	/// A folder of a user's folder tree: its row and its configured node; its state is the row's TreeState.
 	/// </summary>
 	public class FolderTreeData : IFolderTreeData
 	{
 		public FolderTreeData(DataRow row, FolderNode folderNode)
 		{
-			throw new NotImplementedException("Folder tree (J15)");
+			Row = row;
+			FolderNode = folderNode;
 		}
 
 		public TreeFolderState FolderState
 		{
-			get { throw new NotImplementedException("Folder tree (J15)"); }
+			get { return (TreeFolderState)Convert.ToInt32(Row["TreeState"]); }
 		}
 
-		public object FolderNode
-		{
-			get { throw new NotImplementedException("Folder tree (J15)"); }
-		}
+		public object FolderNode { get; }
 
-		public DataRow Row
-		{
-			get { throw new NotImplementedException("Folder tree (J15)"); }
-		}
+		public DataRow Row { get; }
 	}
 }

@@ -1,0 +1,7 @@
+CREATE TABLE bos03 (
+	bclass int NOT NULL,
+	fctno smallint NOT NULL,
+	fctper smallint NOT NULL,
+	PRIMARY KEY (bclass, fctno)
+)
+GO
