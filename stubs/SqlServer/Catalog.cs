@@ -1,4 +1,4 @@
-// Part of the SQL Server stand-in (not the real server): the catalogs sysobjects, syscolumns and systypes, kept as
+// Part of the SQL Server stand-in (not the real server): the catalogs sysobjects, syscolumns (with the routines' parameters) and systypes, kept as
 // SQLite tables in step with the schema, and schema look-ups.
 using System;
 using System.Collections.Generic;
@@ -22,6 +22,7 @@ namespace SqlServerStandIn
 				SqlTypeInfo t = SqlTypeInfo.Parse(declared) ?? SqlTypeInfo.Of("nvarchar");
 				return k == 0 ? t.XType : k == 1 ? t.ByteLength : k == 2 ? t.CatalogPrecision : (long)t.Scale;
 			}, true);
+			conn.CreateFunction("__params", (string body) => "[" + string.Join(",", Routine.Parse(body).Params.ConvertAll(p => "\"" + p.Name + "\"")) + "]", true);
 		}
 
 		public object Scalar(string sql, params object[] args)
@@ -83,7 +84,9 @@ namespace SqlServerStandIn
 				+ Current + "INSERT INTO sysobjects SELECT (SELECT ifnull(max(id), 1000) FROM sysobjects) + 17 * row_number() OVER (), name, x, x, 1, 0, " + Rewriter.Now
 				+ " FROM cur WHERE NOT EXISTS (SELECT 1 FROM sysobjects o WHERE o.name = cur.name AND o.xtype = cur.x); DELETE FROM syscolumns; "
 				+ "INSERT INTO syscolumns SELECT o.id, c.name, __coltype(c.type, 0), __coltype(c.type, 1), __coltype(c.type, 2), __coltype(c.type, 3), c.cid + 1, 1 - c.\"notnull\" "
-				+ "FROM sysobjects o JOIN pragma_table_info(o.name) c WHERE o.xtype IN ('U', 'V')");
+				+ "FROM sysobjects o JOIN pragma_table_info(o.name) c WHERE o.xtype IN ('U', 'V'); "
+				+ "INSERT INTO syscolumns (id, name, colid, isnullable) SELECT o.id, j.value, j.key + 1, 1 FROM sysobjects o JOIN __procs p ON p.name = o.name AND p.kind = o.xtype "
+				+ "JOIN json_each(__params(p.body)) j");
 		}
 
 		public List<ColumnInfo> GetColumns(string table)

@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Data.SqlClient;
 using Torretra.Helpers.Data.Interfaces;
 
@@ -23,27 +24,20 @@ namespace Torretra.Helpers.Data
 
 		public virtual void Initialize(params object[] initParam)
 		{
-			throw new NotImplementedException("Data services, stored procedures, unique ids, safe mode (J7-J10)");
 		}
 
 		public virtual bool Validate()
 		{
-			throw new NotImplementedException("Data services, stored procedures, unique ids, safe mode (J7-J10)");
+			return true;
 		}
 
-		public virtual object GetData(object[] param)
-		{
-			throw new NotImplementedException("Data services, stored procedures, unique ids, safe mode (J7-J10)");
-		}
+		public abstract object GetData(object[] param);
 
-		public virtual object GetData(SqlParameter[] param)
-		{
-			throw new NotImplementedException("Data services, stored procedures, unique ids, safe mode (J7-J10)");
-		}
+		public abstract object GetData(SqlParameter[] param);
 
 		public virtual Type DefaultDataType
 		{
-			get { throw new NotImplementedException("Data services, stored procedures, unique ids, safe mode (J7-J10)"); }
+			get { return typeof(DataSet); }
 		}
 	}
 }

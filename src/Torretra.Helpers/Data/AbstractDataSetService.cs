@@ -1,4 +1,4 @@
-using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 
@@ -28,22 +28,50 @@ namespace Torretra.Helpers.Data
 		}
 
 		#region Data
-		public virtual DataSet GetDataSet(object[] param)
+		public override object GetData(object[] param)
 		{
-			throw new NotImplementedException("Data services, stored procedures, unique ids, safe mode (J7-J10)");
+			return GetDataSet(param);
 		}
 
-		public virtual DataSet GetDataSet(SqlParameter[] param)
+		public override object GetData(SqlParameter[] param)
 		{
-			throw new NotImplementedException("Data services, stored procedures, unique ids, safe mode (J7-J10)");
+			return GetDataSet(param);
 		}
 
-		public virtual DataSet GetDataSet(DataRow row)
-		{
-			throw new NotImplementedException("Data services, stored procedures, unique ids, safe mode (J7-J10)");
-		}
+		public abstract DataSet GetDataSet(object[] param);
+
+		public abstract DataSet GetDataSet(SqlParameter[] param);
+
+		public abstract DataSet GetDataSet(DataRow row);
 
 		protected abstract SqlConnection Connection { get; }
+		#endregion
+
+		#region Parameters
+		/// <summary>
+		/// The values given to the parameters in the order of their names.
+		/// </summary>
+		protected static SqlParameter[] Bind(IList<string> names, object[] values)
+		{
+			List<SqlParameter> list = new List<SqlParameter>();
+			for (int i = 0; i < names.Count && i < values.Length; i++)
+				list.Add(new SqlParameter(names[i], values[i]));
+			return list.ToArray();
+		}
+
+		/// <summary>
+		/// The row's columns given to the parameters of the same name (without '@').
+		/// </summary>
+		protected static SqlParameter[] Bind(IList<string> names, DataRow row)
+		{
+			List<SqlParameter> list = new List<SqlParameter>();
+			foreach (string name in names)
+			{
+				if (row.Table.Columns.Contains(name.Substring(1)))
+					list.Add(new SqlParameter(name, row[name.Substring(1)]));
+			}
+			return list.ToArray();
+		}
 		#endregion
 	}
 }

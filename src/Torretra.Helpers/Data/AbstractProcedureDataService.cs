@@ -1,6 +1,7 @@
-using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using Microsoft.ApplicationBlocks.Data;
 
 namespace Torretra.Helpers.Data
 {
@@ -9,25 +10,55 @@ namespace Torretra.Helpers.Data
 	/// </summary>
 	public abstract class AbstractProcedureDataService : AbstractDataSetService
 	{
+		private const string ParametersSql = "SELECT name FROM syscolumns WHERE id = OBJECT_ID(@name) ORDER BY colid";
+
 		protected AbstractProcedureDataService(string spName)
 			: base(spName)
 		{
 		}
+
 		#region Data
 		public override DataSet GetDataSet(object[] param)
 		{
-			throw new NotImplementedException("Data services, stored procedures, unique ids, safe mode (J7-J10)");
+			return GetDataSet(Bind(ParameterNames(), param));
 		}
 
 		public override DataSet GetDataSet(SqlParameter[] param)
 		{
-			throw new NotImplementedException("Data services, stored procedures, unique ids, safe mode (J7-J10)");
+			SqlConnection conn = Connection;
+			try
+			{
+				return SqlHelper.ExecuteDataset(conn, CommandType.StoredProcedure, Name, param);
+			}
+			finally
+			{
+				ConnectionHelper.ResetConnection(conn);
+			}
 		}
 
 		public override DataSet GetDataSet(DataRow row)
 		{
-			throw new NotImplementedException("Data services, stored procedures, unique ids, safe mode (J7-J10)");
+			return GetDataSet(Bind(ParameterNames(), row));
 		}
 		#endregion
+
+		/// <summary>
+		/// The procedure's parameters in their order, read from the catalog.
+		/// </summary>
+		private List<string> ParameterNames()
+		{
+			List<string> names = new List<string>();
+			SqlConnection conn = Connection;
+			try
+			{
+				foreach (DataRow row in SqlHelper.ExecuteDataset(conn, CommandType.Text, ParametersSql, new SqlParameter("@name", Name)).Tables[0].Rows)
+					names.Add((string)row[0]);
+			}
+			finally
+			{
+				ConnectionHelper.ResetConnection(conn);
+			}
+			return names;
+		}
 	}
 }

@@ -1,33 +1,29 @@
-using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.IO;
+using System.Text;
 
 namespace Torretra.Helpers.Data
 {
 	/// <summary>
-	/// A data service that runs the stored procedure it is named after and reads its result as XML.
+	/// A data service that runs the stored procedure it is named after and reads its XML result
+	/// (one document, in the rows of the first column, as FOR XML gives it) into a DataSet.
 	/// </summary>
-	public abstract class AbstractProcedureXMLDataService : AbstractDataSetService
+	public abstract class AbstractProcedureXMLDataService : AbstractProcedureDataService
 	{
 		protected AbstractProcedureXMLDataService(string spName)
 			: base(spName)
 		{
 		}
-		#region Data
-		public override DataSet GetDataSet(object[] param)
-		{
-			throw new NotImplementedException("Data services, stored procedures, unique ids, safe mode (J7-J10)");
-		}
 
 		public override DataSet GetDataSet(SqlParameter[] param)
 		{
-			throw new NotImplementedException("Data services, stored procedures, unique ids, safe mode (J7-J10)");
+			StringBuilder xml = new StringBuilder();
+			foreach (DataRow row in base.GetDataSet(param).Tables[0].Rows)
+				xml.Append(row[0]);
+			DataSet ds = new DataSet();
+			ds.ReadXml(new StringReader(xml.ToString()));
+			return ds;
 		}
-
-		public override DataSet GetDataSet(DataRow row)
-		{
-			throw new NotImplementedException("Data services, stored procedures, unique ids, safe mode (J7-J10)");
-		}
-		#endregion
 	}
 }

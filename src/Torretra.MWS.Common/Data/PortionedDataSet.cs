@@ -1,4 +1,3 @@
-using System;
 using System.Data;
 
 namespace Torretra.MWS.Common.Data
@@ -10,7 +9,9 @@ namespace Torretra.MWS.Common.Data
 	{
 		public static DataSet GetPortionedDataSet(DataSet ds)
 		{
-			throw new NotImplementedException("Data services, stored procedures, unique ids, safe mode (J7-J10)");
+			PortionedDataSet portioned = new PortionedDataSet();
+			portioned.Merge(ds);
+			return portioned;
 		}
 	}
 }

@@ -1,0 +1,7 @@
+CREATE FUNCTION fn_GetSafeMode()
+RETURNS int
+AS
+BEGIN
+	RETURN ISNULL((SELECT IsOn FROM SafeModeState), 0)
+END
+GO

@@ -1,0 +1,4 @@
+CREATE PROCEDURE sp_SetSafeMode @SafeMode bit
+AS
+	UPDATE SafeModeState SET IsOn = @SafeMode
+GO

@@ -1,0 +1,10 @@
+CREATE PROCEDURE usp_getUniqueID @newID int OUTPUT
+AS
+BEGIN
+	SET NOCOUNT ON
+	BEGIN TRAN
+	UPDATE UniqueIdCounter SET LastID = LastID + 1
+	SELECT @newID = LastID FROM UniqueIdCounter
+	COMMIT
+END
+GO

@@ -1,0 +1,4 @@
+CREATE TABLE SafeModeState (IsOn int NOT NULL)
+GO
+IF NOT EXISTS (SELECT * FROM SafeModeState) INSERT INTO SafeModeState (IsOn) VALUES (0)
+GO
