@@ -127,7 +127,7 @@ namespace SqlServerStandIn
 				case "DELETE":
 				case "UPDATE":
 				case "INSERT":
-					return prev.IsWord("ON") || first == "GRANT" || prev.IsSymbol(",");
+					return (prev.IsWord("ON") && first != "SET") || first == "GRANT" || prev.IsSymbol(",");
 				case "DROP":
 				case "ALTER":
 					return first == "ALTER";
