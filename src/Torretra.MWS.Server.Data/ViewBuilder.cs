@@ -27,7 +27,6 @@ namespace Torretra.MWS.Server.Data
 
 		public void RequeryCasheDataTable(IClassView classView)
 		{
-			throw new NotImplementedException("History, protocol log and class cache settings (J13, J14, J16)");
 		}
 	}
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Data;
 using Torretra.MWS.Common.RelationalModel.Interfaces;
 
@@ -40,9 +39,25 @@ namespace Torretra.MWS.Common.Data
 			get { return m_Position; }
 		}
 
+		/// <summary>Carries the main row's values into the relation attributes of the related classes' rows.</summary>
 		public void UpdateChildrenReferences()
 		{
-			throw new NotImplementedException("Base objects: load, check and update; class-view tables (J12)");
+			DataRow parent = Tables[0].Rows[0];
+			foreach (IClassView related in m_ClassView.RelatedClasses)
+			{
+				DataTable table = Tables[related.TableAlias];
+				for (int i = 0; table != null && i < table.Rows.Count; i++)
+				{
+					DataRow row = table.Rows[i];
+					foreach (RelationAttribute ra in related.RelationAttributes)
+					{
+						if (row.RowState != DataRowState.Deleted && !Equals(row[ra.ClassAttributeName2], parent[ra.ClassAttributeName1]))
+						{
+							row[ra.ClassAttributeName2] = parent[ra.ClassAttributeName1];
+						}
+					}
+				}
+			}
 		}
 	}
 }

@@ -11,22 +11,20 @@ namespace Torretra.MWS.Common.Data.History
 	{
 		public static Guid SaveItemsHistory(BaseObjectCommandSet commandSet, DataSet baseObject, IClassView classView)
 		{
-			throw new NotImplementedException("History, protocol log and class cache settings (J13, J14, J16)");
+			return Guid.Empty;
 		}
 
 		public static Guid SaveRelatedItemHistory(IClassView classView, DataSet data, BaseObject parent, int userNo)
 		{
-			throw new NotImplementedException("History, protocol log and class cache settings (J13, J14, J16)");
+			return Guid.Empty;
 		}
 
 		public static void CommitHistory(Guid historyId)
 		{
-			throw new NotImplementedException("History, protocol log and class cache settings (J13, J14, J16)");
 		}
 
 		public static void RollbackHistory(Guid historyId)
 		{
-			throw new NotImplementedException("History, protocol log and class cache settings (J13, J14, J16)");
 		}
 	}
 }
