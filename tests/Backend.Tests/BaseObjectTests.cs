@@ -16,20 +16,27 @@ namespace Backend.Tests
 		private static int counter;
 		private readonly BackendFixture fixture;
 		private readonly string p;
-		private readonly ClassView order, line, refs;
+		private readonly ClassView order, line, refs, unit;
 
 		public BaseObjectTests(BackendFixture fixture)
 		{
 			this.fixture = fixture;
 			p = "t8_" + Interlocked.Increment(ref counter) + "_";
 			Sql("CREATE TABLE " + p + "o (pk_id int IDENTITY(1,1) PRIMARY KEY, code nvarchar(20), note nvarchar(50))");
-			Sql("CREATE TABLE " + p + "l (pk_id int IDENTITY(1,1) PRIMARY KEY, ord_id int, qty int NOT NULL)");
+			Sql("CREATE TABLE " + p + "l (pk_id int IDENTITY(1,1) PRIMARY KEY, ord_id int, qty int NOT NULL, unit_code nvarchar(10))");
+			Sql("CREATE TABLE " + p + "u (code nvarchar(10) PRIMARY KEY, name nvarchar(20))");
 			Sql("CREATE TABLE " + p + "r (pk_id int IDENTITY(1,1) PRIMARY KEY, ord_id int)");
-			line = Class("l", true, Attr("pk_id", true), Attr("ord_id"), Attr("qty"));
+			unit = Class("u", false, Attr("code", true), Attr("name"));
+			ClassAttribute unitCode = Attr("unit_code");
+			unitCode.Reference = new Reference { Name = unit.Name, ReferenceAttributeName = "code" };
+			unitCode.CheckReference = true;
+			line = Class("l", true, Attr("pk_id", true), Attr("ord_id"), Attr("qty"), unitCode);
+			unit.WeakRelatedClasses = new IClassView[] { line };
 			refs = Class("r", true, Attr("pk_id", true), Attr("ord_id"));
 			refs.RelationType = RelationType.Weak;
 			order = Class("o", false, Attr("pk_id", true), Attr("code"), Attr("note"));
 			order.Attributes.ForEach(a => ((ClassAttribute)a).IsName = a.Name == "code");
+			unit.Attributes.ForEach(a => ((ClassAttribute)a).IsName = a.Name == "name");
 			order.RelatedClasses = new IClassView[] { line, refs };
 		}
 
@@ -50,7 +57,7 @@ namespace Backend.Tests
 
 		private static ClassAttribute Attr(string name, bool key = false)
 		{
-			return new ClassAttribute { Name = name, IsTableField = true, IsKey = key, IsIdentity = key, KeyType = key ? KeyType.PrimaryKey : KeyType.None };
+			return new ClassAttribute { Name = name, IsTableField = true, IsKey = key, IsIdentity = key && name == "pk_id", KeyType = key ? KeyType.PrimaryKey : KeyType.None };
 		}
 
 		private ClassView Class(string alias, bool related, params ClassAttribute[] attributes)
@@ -66,11 +73,24 @@ namespace Backend.Tests
 			return cv;
 		}
 
-		private static DataRow Id(object key)
+		private static DataRow Id(object key, string column = "pk_id")
 		{
 			DataTable t = new DataTable();
-			t.Columns.Add("pk_id", typeof(int));
+			t.Columns.Add(column, key.GetType());
 			return t.Rows.Add(key);
+		}
+
+		private DataSet DeletedOrder(int key)
+		{
+			BaseObject bo = Load(Id(key));
+			foreach (DataTable t in bo.Tables)
+			{
+				foreach (DataRow r in t.Select())
+				{
+					r.Delete();
+				}
+			}
+			return bo;
 		}
 
 		private BaseObject Load(DataRow id)
@@ -86,7 +106,7 @@ namespace Backend.Tests
 			bo.Tables["o"].Rows.Add(null, code, "new");
 			foreach (object q in qtys)
 			{
-				bo.Tables["l"].Rows.Add(null, null, q);
+				bo.Tables["l"].Rows.Add(null, null, q, null);
 			}
 			return bo;
 		}
@@ -121,16 +141,83 @@ namespace Backend.Tests
 
 			refs.RelationDeleteAction = RelationDeleteAction.Delete;
 			Sql("INSERT INTO " + p + "r (ord_id) VALUES (" + key + ")");
-			bo = Load(Id(key));
-			foreach (DataTable t in bo.Tables)
-			{
-				foreach (DataRow r in t.Select())
-				{
-					r.Delete();
-				}
-			}
-			Dm.UpdateBaseObject(order, Id(key), bo);
+			Dm.UpdateBaseObject(order, Id(key), DeletedOrder(key));
 			Assert.Equal(0, Count("o", "1=1") + Count("l", "1=1") + Count("r", "1=1"));
+		}
+
+		[Fact]
+		public void CheckBaseObjectReportsDuplicateKeyAndName()
+		{
+			Sql("INSERT INTO " + p + "u (code, name) VALUES ('U1', 'first')");
+			DataRow id = Id("none", "code");
+			DataSet ds = Dm.LoadBaseObject(unit, id, true);
+			DataRow row = ds.Tables["u"].Rows.Add("U1", "other");
+
+			Assert.Equal(BaseObjectCheckException.BaseObjectCheckType.UniquenessError, Assert.Throws<BaseObjectCheckException>(() => Dm.CheckBaseObject(unit, id, ds, true)).Type);
+			row["code"] = "U2";
+			row["name"] = "first";
+			BaseObjectCheckException e = Assert.Single(Assert.Throws<BaseObjectMultiCheckException>(() => Dm.CheckBaseObject(unit, id, ds, true)).Exceptions);
+			Assert.Equal(p + "u", e.TableName);
+			Assert.Equal("name", e.AdditionalData);
+			row["name"] = "second";
+			Assert.True(Dm.CheckBaseObject(unit, id, ds, true));
+		}
+
+		[Fact]
+		public void CheckBaseObjectRefusesDeleteWhileRelatedDataExists()
+		{
+			Sql("INSERT INTO " + p + "o (code) VALUES ('D')");
+			Sql("INSERT INTO " + p + "r (ord_id) VALUES (1)");
+			Sql("INSERT INTO " + p + "u (code, name) VALUES ('U1', 'first')");
+			Sql("INSERT INTO " + p + "l (ord_id, qty, unit_code) VALUES (1, 1, 'U1')");
+			DataSet units = Dm.LoadBaseObject(unit, Id("U1", "code"), true);
+			units.AcceptChanges();
+			units.Tables[0].Rows[0].Delete();
+
+			BaseObjectCheckException restrict = Assert.Throws<BaseObjectCheckException>(() => Dm.CheckBaseObject(order, Id(1), DeletedOrder(1), false));
+			BaseObjectCheckException weak = Assert.Throws<BaseObjectCheckException>(() => Dm.CheckBaseObject(unit, Id("U1", "code"), units, false));
+
+			Assert.Equal(refs.Name, restrict.ClassName);
+			Assert.Equal(line.Name, weak.ClassName);
+			Assert.Equal(BaseObjectCheckException.BaseObjectCheckType.ReferenceError, weak.Type);
+		}
+
+		[Fact]
+		public void FailingUpdateIsRolledBackWithNothingSaved()
+		{
+			BaseObject bo = NewOrder("F", DBNull.Value);
+
+			Assert.IsType<SqlException>(Assert.Throws<BaseObjectUpdateException>(() => Dm.UpdateBaseObject(order, Id(-1), bo)).InnerException);
+			Assert.Equal(0, Count("o", "1=1"));
+		}
+
+		[Fact]
+		public void UpdateClassViewDataTableSavesRowsAloneOrNothing()
+		{
+			DataTable lines = Dm.LoadBaseObject(line, Id(-1), false).Tables[0];
+			lines.Rows.Add(null, 9, 7, null);
+
+			Dm.UpdateClassViewDataTable(lines, line);
+			Assert.Equal(1, Count("l", "ord_id = 9 AND qty = 7"));
+			Assert.Same(lines, Dm.UpdateClassViewDataTable(lines, new ClassView { Name = p + "none", TableName = p + "none", TableAlias = "l", IsDatabaseTable = true }));
+		}
+
+		[Fact]
+		public void ClearCashedCommandsRebuildsCommandsAndConnectionsAttachAndDetach()
+		{
+			Dm.LoadBaseObject(order, Id(1), false);
+			Sql("ALTER TABLE " + p + "o ADD extra int");
+			order.Attributes.Add(Attr("extra"));
+			Assert.False(Dm.LoadBaseObject(order, Id(1), false).Tables[0].Columns.Contains("extra"));
+			Dm.ClearCashedCommands();
+			Assert.True(Dm.LoadBaseObject(order, Id(1), false).Tables[0].Columns.Contains("extra"));
+
+			SqlCommand cmd = new SqlCommand();
+			SqlConnection conn = new SqlConnection();
+			Dm.AttachConnection(cmd, conn);
+			Assert.Same(conn, cmd.Connection);
+			Dm.DetachConnection(cmd);
+			Assert.Null(cmd.Connection);
 		}
 	}
 }
