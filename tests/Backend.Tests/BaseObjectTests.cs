@@ -26,7 +26,7 @@ namespace Backend.Tests
 			Sql("CREATE TABLE " + p + "l (pk_id int IDENTITY(1,1) PRIMARY KEY, ord_id int, qty int NOT NULL, unit_code nvarchar(10))");
 			Sql("CREATE TABLE " + p + "u (code nvarchar(10) PRIMARY KEY, name nvarchar(20))");
 			Sql("CREATE TABLE " + p + "r (pk_id int IDENTITY(1,1) PRIMARY KEY, ord_id int)");
-			unit = Class("u", false, Attr("code", true), Attr("name"));
+			unit = Class("u", false, Attr("code", true), Attr("name", false, true));
 			ClassAttribute unitCode = Attr("unit_code");
 			unitCode.Reference = new Reference { Name = unit.Name, ReferenceAttributeName = "code" };
 			unitCode.CheckReference = true;
@@ -34,9 +34,7 @@ namespace Backend.Tests
 			unit.WeakRelatedClasses = new IClassView[] { line };
 			refs = Class("r", true, Attr("pk_id", true), Attr("ord_id"));
 			refs.RelationType = RelationType.Weak;
-			order = Class("o", false, Attr("pk_id", true), Attr("code"), Attr("note"));
-			order.Attributes.ForEach(a => ((ClassAttribute)a).IsName = a.Name == "code");
-			unit.Attributes.ForEach(a => ((ClassAttribute)a).IsName = a.Name == "name");
+			order = Class("o", false, Attr("pk_id", true), Attr("code", false, true), Attr("note"));
 			order.RelatedClasses = new IClassView[] { line, refs };
 		}
 
@@ -55,9 +53,9 @@ namespace Backend.Tests
 			return Convert.ToInt32(Dm.GetScalarValue("SELECT COUNT(*) FROM " + p + table + " WHERE " + where));
 		}
 
-		private static ClassAttribute Attr(string name, bool key = false)
+		private static ClassAttribute Attr(string name, bool key = false, bool isName = false)
 		{
-			return new ClassAttribute { Name = name, IsTableField = true, IsKey = key, IsIdentity = key && name == "pk_id", KeyType = key ? KeyType.PrimaryKey : KeyType.None };
+			return new ClassAttribute { Name = name, IsTableField = true, IsKey = key, IsName = isName, IsIdentity = key && name == "pk_id", KeyType = key ? KeyType.PrimaryKey : KeyType.None };
 		}
 
 		private ClassView Class(string alias, bool related, params ClassAttribute[] attributes)
@@ -100,14 +98,11 @@ namespace Backend.Tests
 			return bo;
 		}
 
-		private BaseObject NewOrder(string code, params object[] qtys)
+		private BaseObject NewOrder(string code, object qty)
 		{
 			BaseObject bo = Load(Id(-1));
 			bo.Tables["o"].Rows.Add(null, code, "new");
-			foreach (object q in qtys)
-			{
-				bo.Tables["l"].Rows.Add(null, null, q, null);
-			}
+			bo.Tables["l"].Rows.Add(null, null, qty, null);
 			return bo;
 		}
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Linq;
 using Torretra.MWS.Common.RelationalModel.Interfaces;
 
@@ -19,13 +18,12 @@ namespace Torretra.MWS.Common.Data
 		internal BaseObjectCommandSet(IClassView classView)
 		{
 			m_ClassView = classView;
-			List<string> tables = new List<string>();
-			foreach (IClassView cv in new[] { classView }.Concat(classView.RelatedClasses))
+			IClassView[] classes = new[] { classView }.Concat(classView.RelatedClasses).ToArray();
+			m_Tables = classes.Select(c => c.TableAlias).ToArray();
+			foreach (IClassView cv in classes)
 			{
-				tables.Add(cv.TableAlias);
 				m_Classes[cv.TableAlias] = cv;
 			}
-			m_Tables = tables.ToArray();
 		}
 
 		public string[] Tables

@@ -1,7 +1,7 @@
 namespace Torretra.MWS.Common.RelationalModel.Interfaces
 {
 	/// <summary>
-	/// A pair of attributes joining a related class (1) to its parent (2).
+	/// A pair of attributes joining a parent's attribute (1) to its related class's attribute (2).
 	/// </summary>
 	public class RelationAttribute
 	{
