@@ -1,33 +1,81 @@
-using System;
+using System.Collections;
 using System.Data;
+using System.Data.SqlClient;
+using Torretra.Core.Configuration;
+using Torretra.Core.Exceptions;
+using Torretra.Helpers.Data;
 using Torretra.MWS.Common.Interfaces;
 using Torretra.MWS.Common.RelationalModel.Interfaces;
 
 namespace Torretra.MWS.Server.Data
 {
 	/// <summary>
-	/// Builds the data tables of class views.
+	/// Builds the data tables of class views and keeps those of the classes the ClassCache section marks as cached.
 	/// </summary>
 	public class ViewBuilder : IClientDataProvider
 	{
+		private readonly Hashtable m_Tables = new Hashtable();
+		private ClassCacheConfig m_CacheConfig;
+
 		protected DataManager m_DataManager
 		{
 			get { return DataManager.GetInstance(); }
 		}
 
+		private ClassCacheConfig CacheConfig
+		{
+			get
+			{
+				if (m_CacheConfig == null)
+				{
+					try
+					{
+						m_CacheConfig = (ClassCacheConfig)new ClassCacheConfigHandler().Create(null, null, ((ConfigTreeNode)ConfigTree.GetInstance().GetTreeNode("/ClassCache")).Node);
+					}
+					catch (SectionNotFoundException)
+					{
+						m_CacheConfig = new ClassCacheConfig();
+					}
+				}
+				return m_CacheConfig;
+			}
+		}
+
 		public DataTable GetDataTable(IClassView classView)
 		{
-			return GetDataTableForClassView(classView);
+			lock (m_Tables)
+			{
+				if (!CacheConfig[classView.Name].Cached)
+					return GetDataTableForClassView(classView);
+				DataTable table = (DataTable)m_Tables[classView];
+				if (table == null)
+					m_Tables[classView] = table = GetDataTableForClassView(classView);
+				return table;
+			}
 		}
 
 		protected virtual DataTable GetDataTableForClassView(IClassView view)
 		{
-			throw new NotImplementedException("History, protocol log and class cache settings (J13, J14, J16)");
+			return m_DataManager.GetDataTable(view.TableName, "select " + string.Join(",", view.AvailableAttributes) + " from " + view.TableName, null, view.ConnectionName);
 		}
 
 		public void RequeryCasheDataTable(IClassView classView)
 		{
-			throw new NotImplementedException("History, protocol log and class cache settings (J13, J14, J16)");
+			lock (m_Tables)
+			{
+				VDataTable table = m_Tables[classView] as VDataTable;
+				if (table == null)
+					return;
+				SqlConnection cn = m_DataManager.GetSQLConnectionByName(classView.ConnectionName);
+				try
+				{
+					table.RequeryTable(cn);
+				}
+				finally
+				{
+					ConnectionHelper.ResetConnection(cn);
+				}
+			}
 		}
 	}
 }

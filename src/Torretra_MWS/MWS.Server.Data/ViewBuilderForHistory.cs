@@ -66,7 +66,7 @@ namespace Torretra.MWS.Server.Data
                 ConnectionHelper.ResetConnection(cn);
             }
 
-            return dt;
+            return ds.Tables[from];
         }
     }
 }

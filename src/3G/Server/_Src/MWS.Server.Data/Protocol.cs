@@ -239,10 +239,28 @@ namespace Torretra.MWS.Server.Data
 
 		static public void TruncateLog(DateTime dtLast)
 		{
+			ExecuteOnLog(@"DELETE FROM [dbo].[p_Log] WHERE [DateTimeCreated] < @DateTimeCreated", new SqlParameter("@DateTimeCreated", dtLast));
 		}
 
 		static public void ClearLog()
 		{
+			ExecuteOnLog(@"DELETE FROM [dbo].[p_Log]");
+		}
+
+		static private void ExecuteOnLog(string sql, params SqlParameter[] parameters)
+		{
+			SqlConnection con = DataManager.GetInstance().SQLConGlobal;
+			try
+			{
+				SqlCommand cmd = new SqlCommand(sql, con);
+				cmd.Parameters.AddRange(parameters);
+				cmd.ExecuteNonQuery();
+			}
+			finally
+			{
+				con.Close();
+				con.Dispose();
+			}
 		}
 	}
 }

@@ -1,0 +1,10 @@
+CREATE TABLE [dbo].[p_Log] (
+	[LogID] [int] IDENTITY (1, 1) NOT NULL PRIMARY KEY,
+	[ObjectID] [int] NULL,
+	[ClassName] [varchar] (50) NULL,
+	[Name] [varchar] (100) NULL,
+	[Note] [varchar] (255) NULL,
+	[Type] [int] NULL,
+	[DateTimeCreated] [datetime] NULL
+)
+GO
