@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using Torretra.MWS.Common.Data;
+using Torretra.MWS.Common.RelationalModel.Interfaces;
 using Torretra.MWS.Server.Core;
 using Torretra.MWS.Server.Data;
 using Xunit;
@@ -18,9 +19,70 @@ namespace Backend.Tests
 			this.fixture = fixture;
 		}
 
+		private DataManager Dm
+		{
+			get { return fixture.DataManager; }
+		}
+
 		private int Count(string sql)
 		{
-			return Convert.ToInt32(fixture.DataManager.GetScalarValue("select count(*) from " + sql));
+			return Convert.ToInt32(Dm.GetScalarValue("select count(*) from " + sql));
+		}
+
+		private int Columns(string table, string column)
+		{
+			return Count("syscolumns where id = object_id('" + table + "') and name = '" + column + "'");
+		}
+
+		private ClassView Class(string name, bool history, params string[] historyAttributes)
+		{
+			Dm.ExecuteSimpleSQL("create table " + name + " (pk_id int identity(1,1) primary key, title nvarchar(50), qty int not null)");
+			ClassView cv = new ClassView { Name = name, TableName = name, TableAlias = "m", HistoryTableName = name + "_h", SupportsHistory = history, IsDatabaseTable = true, AvailableAttributes = new[] { "pk_id", "title", "qty" } };
+			cv.Attributes.Add(new ClassAttribute { Name = "pk_id", IsTableField = true, IsKey = true, IsIdentity = true, KeyType = KeyType.PrimaryKey, SqlDbType = SqlDbType.Int, Size = 4 });
+			foreach (string a in new[] { "title", "qty" })
+				cv.Attributes.Add(new ClassAttribute { Name = a, IsTableField = true, SupportsHistory = Array.IndexOf(historyAttributes, a) >= 0 });
+			fixture.Global.Model.AddClass(cv);
+			return cv;
+		}
+
+		private DataRow Save(ClassView cv, int key, string title, object qty)
+		{
+			DataTable ids = new DataTable();
+			ids.Columns.Add("pk_id", typeof(int));
+			DataRow id = ids.Rows.Add(key);
+			BaseObject bo = new BaseObject(cv, new Ident(id), 0);
+			bo.Merge(Dm.LoadBaseObject(cv, id, true));
+			DataTable t = bo.Tables["m"];
+			DataRow row = t.Rows.Count == 0 ? t.Rows.Add(null, title, qty) : t.Rows[0];
+			row["title"] = title;
+			row["qty"] = qty;
+			Dm.UpdateBaseObject(cv, id, bo);
+			return row;
+		}
+
+		[Fact]
+		public void HistorySavedByUpdateIsReadBackForTheObject()
+		{
+			ClassView cv = Class("i9_hist", true, "title");
+			DataRow row = Save(cv, -1, "a", 1);
+			Save(cv, (int)row["pk_id"], "b", 2);
+
+			DataTable history = Dm.GetViewBuilderForHistory(row).GetDataTable(cv);
+			Assert.Equal(new object[] { "a", "b" }, Array.ConvertAll(history.Select(null, "title"), r => r["title"]));
+			Assert.Equal(1, Count("i9_hist_h where action = 0 and title = 'a'") * Count("i9_hist_h where action = 1 and title = 'b'"));
+		}
+
+		[Fact]
+		public void HistoryTableFollowsClassWhenAttributeGainsHistory()
+		{
+			ClassView cv = Class("i9_follow", true, "title");
+			int key = (int)Save(cv, -1, "a", 1)["pk_id"];
+			Assert.Equal(0, Columns("i9_follow_h", "qty"));
+
+			((ClassAttribute)cv.Attributes[2]).SupportsHistory = true;
+			Save(cv, key, "b", 7);
+			Assert.Equal(1, Columns("i9_follow_h", "qty"));
+			Assert.Equal(1, Count("i9_follow_h where qty = 7 and title = 'b'"));
 		}
 
 		[Fact]
@@ -52,6 +114,36 @@ namespace Backend.Tests
 			Assert.Equal(1, Count("p_Log where ClassName = 'i9_log'"));
 			Protocol.ClearLog();
 			Assert.Equal(0, Count("p_Log"));
+		}
+
+		[Fact]
+		public void CachedClassViewIsRequeriedAfterUpdate()
+		{
+			ClassView cv = Class("i9_cache", false);
+			Dm.ExecuteSimpleSQL("insert into i9_cache (title, qty) values ('a', 1)");
+			DataTable cached = Dm.GetViewBuilder.GetDataTable(cv);
+			Dm.ExecuteSimpleSQL("insert into i9_cache (title, qty) values ('b', 2)");
+			Assert.Same(cached, Dm.GetViewBuilder.GetDataTable(cv));
+			Assert.Single(cached.Rows);
+
+			Save(cv, -1, "c", 3);
+			Assert.Equal(3, cached.Rows.Count);
+		}
+
+		[Fact]
+		public void FailedUpdateLeavesNoHistory()
+		{
+			ClassView cv = Class("i9_fail", true, "title");
+			Assert.Throws<BaseObjectUpdateException>(() => Save(cv, -1, "a", DBNull.Value));
+			Assert.Equal(0, Count("i9_fail_h"));
+		}
+
+		[Fact]
+		public void ClassWithoutHistoryGetsNoTable()
+		{
+			Save(Class("i9_none", false, "title"), -1, "a", 1);
+			Save(Class("i9_noattr", true), -1, "a", 1);
+			Assert.Equal(0, Count("sysobjects where name in ('i9_none_h', 'i9_noattr_h')"));
 		}
 	}
 }
