@@ -1412,7 +1412,7 @@ namespace Torretra.MWS.Server.Data
             
             string text = String.Format(" update child table for class {0} with parent object {1}", clsView, parentDataSource);
 
-            if (clsView.SupportsHistory) ValidateHistoryTable(clsView.Name);
+            ValidateHistoryTable(clsView.Name);
             BaseObjectCommandSet cmdCol = GetCommandSetFactory.GetCommandSet(clsView);
             cmdCol.CreateCommandSet(clsView.TableAlias);
             
@@ -2009,7 +2009,7 @@ namespace Torretra.MWS.Server.Data
             if (SafeMode)
                 throw new BaseObjectUpdateException(new Torretra.MWS.Common.Data.SafeModeException());
             
-            if (cv.SupportsHistory) ValidateHistoryTable(cv.Name);
+            ValidateHistoryTable(cv.Name);
             BaseObjectCommandSet cmdCol = GetCommandSetFactory.GetCommandSet(cv, baseobj);
             CommandSet cmds = null;
             DataSet res = null;
