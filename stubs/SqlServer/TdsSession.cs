@@ -422,9 +422,10 @@ namespace SqlServerStandIn
 			{
 				ResultColumn column = columns[i];
 				types[i] = TdsType.ForColumn(column, resultSet.Rows, i);
+				types[i].NotNull = column.IsKey && !column.Nullable;
 				writer.WriteInt32(0);
-				// Flags: nullable; identity, or updatable (read/write in browse mode, unknown otherwise) unless an expression.
-				writer.WriteUInt16(0x0001 | (column.IsIdentity ? 0x10 : column.IsExpression ? 0 : browse && column.TableIndex > 0 ? 0x04 : 0x08));
+				// Flags: nullable unless a NOT NULL key in browse mode; identity, or updatable (read/write in browse mode, unknown otherwise) unless an expression.
+				writer.WriteUInt16((types[i].NotNull ? 0 : 0x0001) | (column.IsIdentity ? 0x10 : column.IsExpression ? 0 : browse && column.TableIndex > 0 ? 0x04 : 0x08));
 				types[i].WriteTypeInfo(writer);
 				writer.WriteBVarChar(column.Name ?? "");
 			}

@@ -33,6 +33,8 @@ namespace SqlServerStandIn
 		public byte Scale;
 		public byte[] Collation = DefaultCollation;
 		public string SqlTypeName;
+		/// <summary>A NOT NULL column: flagged so in COLMETADATA, values of the N types written without their length byte.</summary>
+		public bool NotNull;
 
 		private bool IsUnicode { get { return Code == 0xE7 || Code == 0xEF; } }
 		private bool IsChar { get { return IsUnicode || Code == 0xA7 || Code == 0xAF; } }
@@ -321,10 +323,11 @@ namespace SqlServerStandIn
 			}
 		}
 
-		/// <summary>A length byte, then the low bytes of value, little-endian.</summary>
-		private static void WriteLength(TdsWriter writer, long value, int count)
+		/// <summary>A length byte (none for a NOT NULL column but a date: SqlClient reads those fixed-length), then the low bytes of value, little-endian.</summary>
+		private void WriteLength(TdsWriter writer, long value, int count)
 		{
-			writer.WriteByte((byte)count);
+			if (!NotNull || Code == 0x28)
+				writer.WriteByte((byte)count);
 			WriteBytes(writer, value, count);
 		}
 

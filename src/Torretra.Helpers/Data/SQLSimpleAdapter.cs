@@ -5,30 +5,32 @@ using System.Data.SqlClient;
 namespace Torretra.Helpers.Data
 {
 	/// <summary>
-	/// Saves the changes of a table's rows with commands generated from its select,
-	/// rereading inserted or updated rows when asked to.
+	/// Saves a table's or rows' changes to one database table in one transaction, with commands
+	/// generated from its select, rereading inserted or updated rows when asked to.
+	/// Each Update opens what it needs, so an Update after Dispose (a retry) works.
 	/// </summary>
 	public class SQLSimpleAdapter : IDisposable
 	{
 		private readonly string m_TableName;
+		private readonly string m_Select;
 		private readonly bool m_ResyncInsert;
 		private readonly bool m_ResyncUpdate;
-		private readonly SqlDataAdapter m_Adapter;
-		private readonly SqlCommandBuilder m_Builder;
+		private readonly SqlConnection m_Connection;
 		private DataColumn[] m_Keys;
 		private bool m_UsePessimisticSchema;
 
 		public SQLSimpleAdapter(string tableName, string sql, bool resyncInsert, bool resyncUpdate, SqlConnection connection, bool useSourceSqlForSaving)
 		{
 			m_TableName = tableName;
+			m_Select = useSourceSqlForSaving && !string.IsNullOrEmpty(sql) ? sql : "select * from " + tableName;
 			m_ResyncInsert = resyncInsert;
 			m_ResyncUpdate = resyncUpdate;
-			string select = useSourceSqlForSaving && !string.IsNullOrEmpty(sql) ? sql : "select * from " + tableName;
-			m_Adapter = new SqlDataAdapter(select, connection);
-			m_Builder = new SqlCommandBuilder(m_Adapter);
-			m_Adapter.RowUpdated += new SqlRowUpdatedEventHandler(OnRowUpdated);
+			m_Connection = connection;
 		}
 
+		/// <summary>
+		/// True: an update or delete also compares every original value, so a row changed by someone else is not overwritten.
+		/// </summary>
 		public bool UsePessimisticSchema
 		{
 			get { return m_UsePessimisticSchema; }
@@ -38,27 +40,47 @@ namespace Torretra.Helpers.Data
 		#region Update
 		public int Update(DataRow[] rows)
 		{
-			Prepare();
-			return m_Adapter.Update(rows);
+			return Save(null, rows);
 		}
 
 		public int Update(DataTable table)
 		{
-			Prepare();
-			return m_Adapter.Update(table);
+			return Save(table, null);
 		}
 
-		private void Prepare()
+		private int Save(DataTable table, DataRow[] rows)
 		{
-			m_Builder.ConflictOption = m_UsePessimisticSchema ? ConflictOption.CompareAllSearchableValues : ConflictOption.OverwriteChanges;
-			m_Adapter.InsertCommand = m_Builder.GetInsertCommand();
-			m_Adapter.UpdateCommand = m_Builder.GetUpdateCommand();
-			m_Adapter.DeleteCommand = m_Builder.GetDeleteCommand();
-			if ((m_ResyncInsert || m_ResyncUpdate) && m_Keys == null)
+			bool wasClosed = m_Connection.State != ConnectionState.Open;
+			if (wasClosed)
+				m_Connection.Open();
+			try
 			{
-				DataTable schema = new DataTable();
-				m_Adapter.FillSchema(schema, SchemaType.Source);
-				m_Keys = schema.PrimaryKey;
+				using (SqlTransaction transaction = m_Connection.BeginTransaction())
+				using (SqlDataAdapter adapter = new SqlDataAdapter(new SqlCommand(m_Select, m_Connection, transaction)))
+				using (SqlCommandBuilder builder = new SqlCommandBuilder(adapter))
+				{
+					builder.ConflictOption = m_UsePessimisticSchema ? ConflictOption.CompareAllSearchableValues : ConflictOption.OverwriteChanges;
+					adapter.InsertCommand = builder.GetInsertCommand();
+					adapter.UpdateCommand = builder.GetUpdateCommand();
+					adapter.DeleteCommand = builder.GetDeleteCommand();
+					adapter.AcceptChangesDuringUpdate = false;
+					if ((m_ResyncInsert || m_ResyncUpdate) && m_Keys == null)
+						m_Keys = adapter.FillSchema(new DataTable(), SchemaType.Source).PrimaryKey;
+					adapter.RowUpdated += OnRowUpdated;
+					int count = rows != null ? adapter.Update(rows) : adapter.Update(table);
+					transaction.Commit();
+					if (rows == null)
+						table.AcceptChanges();
+					else
+						foreach (DataRow row in rows)
+							row.AcceptChanges();
+					return count;
+				}
+			}
+			finally
+			{
+				if (wasClosed)
+					m_Connection.Close();
 			}
 		}
 		#endregion
@@ -66,21 +88,17 @@ namespace Torretra.Helpers.Data
 		#region Resync
 		private void OnRowUpdated(object sender, SqlRowUpdatedEventArgs e)
 		{
-			bool resync = (e.StatementType == StatementType.Insert && m_ResyncInsert) || (e.StatementType == StatementType.Update && m_ResyncUpdate);
-			if (!resync || e.Status != UpdateStatus.Continue || m_Keys == null || m_Keys.Length == 0)
+			bool insert = e.StatementType == StatementType.Insert;
+			if (!(insert ? m_ResyncInsert : e.StatementType == StatementType.Update && m_ResyncUpdate) || e.Status != UpdateStatus.Continue || m_Keys.Length == 0)
 				return;
-			SqlCommand command = new SqlCommand();
-			command.Connection = e.Command.Connection;
-			command.Transaction = e.Command.Transaction;
+			SqlCommand command = new SqlCommand(null, e.Command.Connection, e.Command.Transaction);
 			string where = string.Empty;
 			for (int i = 0; i < m_Keys.Length; i++)
 			{
-				DataColumn key = m_Keys[i];
-				object value = key.AutoIncrement && e.StatementType == StatementType.Insert
-					? new SqlCommand("select @@IDENTITY", command.Connection, command.Transaction).ExecuteScalar()
-					: e.Row[key.ColumnName];
-				where += (i > 0 ? " and " : string.Empty) + "[" + key.ColumnName + "] = @k" + i;
-				command.Parameters.AddWithValue("@k" + i, value);
+				bool identity = insert && m_Keys[i].AutoIncrement;
+				where += (i > 0 ? " and [" : "[") + m_Keys[i].ColumnName + "] = " + (identity ? "@@IDENTITY" : "@k" + i);
+				if (!identity)
+					command.Parameters.AddWithValue("@k" + i, e.Row[m_Keys[i].ColumnName]);
 			}
 			command.CommandText = "select * from " + m_TableName + " where " + where;
 			DataTable fresh = new DataTable();
@@ -103,8 +121,6 @@ namespace Torretra.Helpers.Data
 
 		public void Dispose()
 		{
-			m_Builder.Dispose();
-			m_Adapter.Dispose();
 		}
 	}
 }

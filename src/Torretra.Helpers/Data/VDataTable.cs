@@ -9,8 +9,6 @@ namespace Torretra.Helpers.Data
 	/// </summary>
 	public class VDataTable : DataTable
 	{
-		private static readonly TimeSpan TimedRequeryInterval = TimeSpan.FromMinutes(5);
-
 		private string m_Sql;
 		private Exception m_LastException;
 		private DateTime m_LastRefreshTime = DateTime.MinValue;
@@ -31,11 +29,11 @@ namespace Torretra.Helpers.Data
 		}
 
 		/// <summary>
-		/// True when the table was filled more than the requery interval ago.
+		/// True while the last load from the database failed: the timer tries again.
 		/// </summary>
 		public bool NeedTimedRequery
 		{
-			get { return m_LastRefreshTime != DateTime.MinValue && DateTime.Now - m_LastRefreshTime > TimedRequeryInterval; }
+			get { return m_LastException != null; }
 		}
 		#endregion
 
@@ -44,36 +42,42 @@ namespace Torretra.Helpers.Data
 		{
 			TableName = tableName;
 			m_Sql = sql;
-			return Fill(connection);
+			return Fill(this, connection);
 		}
 
 		public bool RequeryTable(SqlConnection connection)
 		{
-			try
-			{
-				Rows.Clear();
-			}
-			catch (Exception ex)
-			{
-				m_LastException = ex;
-				return false;
-			}
-			return Fill(connection);
+			return Fill(this, connection);
 		}
 
+		/// <summary>
+		/// Updates the rows in place by key: changed values, new rows, removed rows.
+		/// </summary>
 		public bool Resync(SqlConnection connection)
 		{
-			return RequeryTable(connection);
+			if (PrimaryKey.Length == 0)
+				return RequeryTable(connection);
+			DataTable fresh = Clone();
+			if (!Fill(fresh, connection))
+				return false;
+			foreach (DataRow row in Select())
+			{
+				if (fresh.Rows.Find(Array.ConvertAll(PrimaryKey, c => row[c])) == null)
+					Rows.Remove(row);
+			}
+			Merge(fresh);
+			return true;
 		}
 
-		private bool Fill(SqlConnection connection)
+		private bool Fill(DataTable table, SqlConnection connection)
 		{
 			try
 			{
+				table.Clear();
 				using (SqlDataAdapter adapter = new SqlDataAdapter(m_Sql, connection))
 				{
 					adapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
-					adapter.Fill(this);
+					adapter.Fill(table);
 				}
 				m_LastRefreshTime = DateTime.Now;
 				m_LastException = null;
