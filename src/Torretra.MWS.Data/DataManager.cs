@@ -1075,11 +1075,12 @@ namespace Torretra.MWS.Server.Data
 			{
                 try {
                     VDataTable table=(VDataTable)t;
-                    if(table.NeedTimedRequery)
+                    if(table.NeedTimedRequery || expiredTables.Contains(table.TableName))
                     {
                         SqlConnection con = GetSQLConnectionByTable(table.TableName);
                         try
                         {
+                            RemoveFromExpired(table.TableName);
                             table.RequeryTable(con);
                         }
                         finally

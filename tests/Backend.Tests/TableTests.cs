@@ -110,17 +110,22 @@ namespace Backend.Tests
 		}
 
 		[Fact]
-		public void TimerRequeriesTableWhoseRequeryFailed()
+		public void TimerRequeriesExpiredTablesAndTablesWhoseRequeryFailed()
 		{
 			Create("t5_timer", false, "a");
+			Create("t5_expired", false, "a");
 			VDataTable t = dm.GetGlobalDataTable("t5_timer");
+			VDataTable e = dm.GetGlobalDataTable("t5_expired");
 			dm.ExecuteSimpleSQL("DROP TABLE t5_timer");
 			Assert.False(dm.RequeryGlobalDataTable("t5_timer"));
 			Assert.True(t.NeedTimedRequery);
 			Create("t5_timer", false, "a", "b");
-			for (int i = 0; i < 70 && t.NeedTimedRequery; i++)
+			dm.ExecuteSimpleSQL("INSERT INTO t5_expired VALUES (2, 'b')");
+			dm.MarkAsExpired("t5_expired");
+			for (int i = 0; i < 70 && (t.NeedTimedRequery || e.Rows.Count < 2); i++)
 				Thread.Sleep(1000);
 			Assert.Equal(2, t.Rows.Count);
+			Assert.Equal(2, e.Rows.Count);
 		}
 
 		[Fact]
