@@ -63,6 +63,12 @@ namespace Microsoft.ApplicationBlocks.Data
 				}
 				adapter.Fill(dataSet);
 			}
+			return dataSet;
+		}
+
+		private static DataSet FillAndRelease(SqlCommand command)
+		{
+			DataSet dataSet = Fill(command, new DataSet(), null);
 			command.Parameters.Clear();
 			return dataSet;
 		}
@@ -81,7 +87,7 @@ namespace Microsoft.ApplicationBlocks.Data
 			bool opened = OpenIfClosed(connection);
 			try
 			{
-				return Fill(PrepareCommand(connection, null, commandType, commandText, commandParameters), new DataSet(), null);
+				return FillAndRelease(PrepareCommand(connection, null, commandType, commandText, commandParameters));
 			}
 			finally
 			{
@@ -91,7 +97,7 @@ namespace Microsoft.ApplicationBlocks.Data
 
 		public static DataSet ExecuteDataset(SqlTransaction transaction, CommandType commandType, string commandText)
 		{
-			return Fill(PrepareCommand(transaction.Connection, transaction, commandType, commandText, null), new DataSet(), null);
+			return FillAndRelease(PrepareCommand(transaction.Connection, transaction, commandType, commandText, null));
 		}
 
 		#endregion
@@ -179,14 +185,7 @@ namespace Microsoft.ApplicationBlocks.Data
 			bool opened = OpenIfClosed(connection);
 			try
 			{
-				using (SqlDataAdapter adapter = new SqlDataAdapter(command))
-				{
-					for (int i = 0; tableNames != null && i < tableNames.Length; i++)
-					{
-						adapter.TableMappings.Add(i == 0 ? "Table" : "Table" + i, tableNames[i]);
-					}
-					adapter.Fill(dataSet);
-				}
+				Fill(command, dataSet, tableNames);
 			}
 			finally
 			{
