@@ -369,6 +369,7 @@ namespace Torretra.MWS.Server.Data
                 }
 				
 				PreLoadData();
+				RefreshSafeMode();
 				m_Connected=true;
 				
 				log.LogMsg(this,string.Format("Torretra.MWS.Server.Data.DataManager.Connected = TRUE"));
@@ -676,6 +677,7 @@ namespace Torretra.MWS.Server.Data
 			try
 			{
 				log.LogDebug(this,"Torretra.MWS.Server.Data.DataManager.FillDataTable(VDataTable,string SQL,SqlConnection)"+vtable.TableName.ToString());
+                vtable.PrimaryKey = null;
                 vtable.Columns.Clear();
                 vtable.Rows.Clear();
                 if (!vtable.FillTable(vtable.TableName,SQL,con))
@@ -1071,7 +1073,9 @@ namespace Torretra.MWS.Server.Data
             if(m_DataSet==null)
                 return;
 
-			foreach(DataTable t in m_DataSet.Tables)
+            DataTable[] tables;
+            lock (m_DataSet) { tables = new DataTable[m_DataSet.Tables.Count]; m_DataSet.Tables.CopyTo(tables, 0); }
+			foreach(DataTable t in tables)
 			{
                 try {
                     VDataTable table=(VDataTable)t;
@@ -1112,7 +1116,6 @@ namespace Torretra.MWS.Server.Data
 
         private void PreLoadData()
         {
-            RefreshSafeMode();
             SyncTorretraConstants();
 
             if (!InfoManager.CurrentInfo.IsConfigurationDefined("Configuration_DE_external"))

@@ -10,7 +10,8 @@ using Torretra.MWS.Common.RelationalModel.Interfaces;
 namespace Torretra.MWS.Server.Data
 {
 	/// <summary>
-	/// Builds the data tables of class views and keeps those of the classes the ClassCache section marks as cached.
+	/// Builds the data tables of class views, from their SQL view or table with their filter, and keeps those of the classes
+	/// the ClassCache section marks as cached where they can be requeried.
 	/// </summary>
 	public class ViewBuilder : IClientDataProvider
 	{
@@ -49,14 +50,20 @@ namespace Torretra.MWS.Server.Data
 					return GetDataTableForClassView(classView);
 				DataTable table = (DataTable)m_Tables[classView];
 				if (table == null)
-					m_Tables[classView] = table = GetDataTableForClassView(classView);
+				{
+					table = GetDataTableForClassView(classView);
+					if (table is VDataTable)
+						m_Tables[classView] = table;
+				}
 				return table;
 			}
 		}
 
 		protected virtual DataTable GetDataTableForClassView(IClassView view)
 		{
-			return m_DataManager.GetDataTable(view.TableName, "select " + string.Join(",", view.AvailableAttributes) + " from " + view.TableName, null, view.ConnectionName);
+			string source = string.IsNullOrEmpty(view.SqlViewName) ? view.TableName : view.SqlViewName;
+			string filter = string.IsNullOrEmpty(view.Filter) ? "" : " where " + view.Filter;
+			return m_DataManager.GetDataTable(view.TableName, "select " + string.Join(",", view.AvailableAttributes) + " from " + source + filter, null, view.ConnectionName);
 		}
 
 		public void RequeryCasheDataTable(IClassView classView)

@@ -141,6 +141,45 @@ namespace Backend.Tests
 		}
 
 		[Fact]
+		public void DocumentWithLinesIsInsertedChangedDeletedAndCheckedForItsNumber()
+		{
+			Sql("CREATE TABLE " + p + "d (pk_id int IDENTITY(1,1) PRIMARY KEY, number nvarchar(20))");
+			DocumentView view = new DocumentView { Name = p + "d", TableName = p + "d", TableAlias = "d", IsDatabaseTable = true, CheckReferences = true, RelatedClasses = new IClassView[] { line } };
+			view.Attributes.AddRange(new[] { Attr("pk_id", true), Attr("number", false, true) });
+			fixture.Global.Model.AddClass(view);
+			Func<int, Document> load = key =>
+			{
+				Document d = new Document(view, new Ident(Id(key)), 0);
+				d.Merge(Dm.LoadBaseObject(view, Id(key), true));
+				return d;
+			};
+			Document doc = load(-1);
+			doc.Tables["d"].Rows.Add(null, "N1");
+			doc.Tables["l"].Rows.Add(null, null, 1, null);
+			doc.Tables["l"].Rows.Add(null, null, 2, null);
+			Dm.UpdateBaseObject(view, Id(-1), doc);
+			int id = (int)doc.Tables["d"].Rows[0]["pk_id"];
+			Assert.Equal(2, Count("l", "ord_id = " + id));
+
+			doc = load(id);
+			doc.Tables["d"].Rows[0]["number"] = "N2";
+			doc.Tables["l"].Rows[0]["qty"] = 5;
+			Dm.UpdateBaseObject(view, Id(id), doc);
+			Assert.Equal(1, Count("d", "number = 'N2'") * Count("l", "qty = 5 AND ord_id = " + id));
+
+			Document other = load(-1);
+			other.Tables["d"].Rows.Add(null, "N2");
+			Assert.Equal("number", Assert.Single(Assert.Throws<BaseObjectMultiCheckException>(() => Dm.CheckBaseObject(view, Id(-1), other, true)).Exceptions).AdditionalData);
+
+			doc = load(id);
+			foreach (DataTable t in doc.Tables)
+				foreach (DataRow r in t.Select())
+					r.Delete();
+			Dm.UpdateBaseObject(view, Id(id), doc);
+			Assert.Equal(0, Count("d", "1=1") + Count("l", "1=1"));
+		}
+
+		[Fact]
 		public void CheckBaseObjectReportsDuplicateKeyAndName()
 		{
 			Sql("INSERT INTO " + p + "u (code, name) VALUES ('U1', 'first')");

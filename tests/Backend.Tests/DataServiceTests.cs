@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using Torretra.Core.Builders.Connection;
 using Torretra.Core.Configuration;
 using Torretra.Helpers.Data;
 using Torretra.Helpers.Data.Interfaces;
@@ -96,7 +97,7 @@ namespace Backend.Tests
 		public void SqlServiceRunsItsBatchesWithTheValues()
 		{
 			AbstractDataService svc = (AbstractDataService)Service("SqlDataService", "t6_sql");
-			svc.Initialize("SELECT id FROM t6_detail WHERE master_id = @master\nGO\nSELECT name FROM t6_master WHERE id = @master");
+			svc.Initialize("DECLARE @m int; SET @m = @master; SELECT id FROM t6_detail WHERE master_id = @m\nGO\nSELECT name FROM t6_master WHERE id = @master");
 			DataSet ds = (DataSet)svc.GetData(new object[] { 2 });
 
 			Assert.Equal(new[] { 21, 22 }, Ids(ds.Tables[0]));
@@ -163,16 +164,40 @@ namespace Backend.Tests
 		}
 
 		[Fact]
-		public void SafeModeSetByARightfulSessionRefusesUpdates()
+		public void NewDatabaseStartsInNormalModeAndKeepsSafeModeAndCounterOverARestart()
 		{
+			SqlServerStandIn.TdsServer server = new SqlServerStandIn.TdsServer(0, Path.Combine(Path.GetDirectoryName(fixture.ConfigFile), "t6_new.db"));
+			server.Start();
+			SqlConnectionStringBuilder cs = new SqlConnectionStringBuilder(ConnectionBuilder.GetConnectionBuilder("Connection_Default").BuildConnectionString()) { DataSource = "127.0.0.1," + server.Port };
 			WithHos(() =>
 			{
-				Dm.SetSafeMode(true, Session(601, "8024"));
-				Assert.True(Dm.SafeMode);
-				Assert.Throws<SafeModeException>(() => Dm.UpdateClassViewDataTable(new DataTable(), null));
-				Assert.IsType<SafeModeException>(Assert.Throws<BaseObjectUpdateException>(() => Dm.UpdateBaseObject(null, null, new DataSet())).InnerException);
-				Dm.SetSafeMode(false, null);
-				Assert.False(Dm.SafeMode);
+				TextWriter err = Console.Error;
+				try
+				{
+					Dm.Connect(cs.ConnectionString);
+					Assert.False(Dm.SafeMode);
+					int id = Dm.GetUniqueID();
+					Dm.SetSafeMode(true, Session(601, "8024"));
+					Assert.True(Dm.SafeMode);
+					Assert.Throws<SafeModeException>(() => Dm.UpdateClassViewDataTable(new DataTable(), null));
+					Assert.IsType<SafeModeException>(Assert.Throws<BaseObjectUpdateException>(() => Dm.UpdateBaseObject(null, null, new DataSet())).InnerException);
+
+					StringWriter log = new StringWriter();
+					Console.SetError(log);
+					Dm.Connect(cs.ConnectionString);
+					Console.SetError(err);
+					Assert.DoesNotContain("Batch failed", log.ToString());
+					Assert.True(Dm.SafeMode);
+					Assert.Equal(id + 1, Dm.GetUniqueID());
+					Dm.SetSafeMode(false, null);
+					Assert.False(Dm.SafeMode);
+				}
+				finally
+				{
+					Console.SetError(err);
+					Dm.Connect();
+					server.Stop();
+				}
 			});
 		}
 		#endregion

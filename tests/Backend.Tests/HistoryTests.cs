@@ -65,6 +65,7 @@ namespace Backend.Tests
 		{
 			ClassView cv = Class("i9_hist", true, "title");
 			DataRow row = Save(cv, -1, "a", 1);
+			Assert.Single(Dm.GetViewBuilderForHistory(row).GetDataTable(cv).Rows);
 			Save(cv, (int)row["pk_id"], "b", 2);
 
 			DataTable history = Dm.GetViewBuilderForHistory(row).GetDataTable(cv);
@@ -114,6 +115,11 @@ namespace Backend.Tests
 			Assert.Equal(1, Count("p_Log where ClassName = 'i9_log'"));
 			Protocol.ClearLog();
 			Assert.Equal(0, Count("p_Log"));
+
+			for (int i = 0; i < 1005; i++)
+				Protocol.WriteToCach(i, "i9_full", "n", TypeAction.Create);
+			Protocol.FlushCache();
+			Assert.Equal(1005, Count("p_Log where ClassName = 'i9_full'"));
 		}
 
 		[Fact]
@@ -128,6 +134,19 @@ namespace Backend.Tests
 
 			Save(cv, -1, "c", 3);
 			Assert.Equal(3, cached.Rows.Count);
+		}
+
+		[Fact]
+		public void ClassViewIsReadFromItsSqlViewWithItsFilter()
+		{
+			ClassView cv = Class("i9_kind", false);
+			Dm.ExecuteSimpleSQL("insert into i9_kind (title, qty) values ('a', 1); insert into i9_kind (title, qty) values ('b', 2)");
+			Dm.ExecuteSimpleSQL("create view i9_kind_v as select pk_id, title, qty, qty * 10 as big from i9_kind");
+			cv.SqlViewName = "i9_kind_v";
+			cv.Filter = "qty = 2";
+			cv.AvailableAttributes = new[] { "pk_id", "title", "big" };
+			DataRow row = (DataRow)Assert.Single(Dm.GetViewBuilder.GetDataTable(cv).Rows);
+			Assert.Equal(20, Convert.ToInt32(row["big"]));
 		}
 
 		[Fact]

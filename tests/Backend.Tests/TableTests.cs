@@ -116,16 +116,24 @@ namespace Backend.Tests
 			Create("t5_expired", false, "a");
 			VDataTable t = dm.GetGlobalDataTable("t5_timer");
 			VDataTable e = dm.GetGlobalDataTable("t5_expired");
+			VDataTable[] many = Enumerable.Range(0, 60).Select(i => dm.GetGlobalDataTable("t5_exp" + i, "SELECT * FROM t5_expired")).ToArray();
 			dm.ExecuteSimpleSQL("DROP TABLE t5_timer");
 			Assert.False(dm.RequeryGlobalDataTable("t5_timer"));
 			Assert.True(t.NeedTimedRequery);
-			Create("t5_timer", false, "a", "b");
+			dm.ExecuteSimpleSQL("BEGIN TRANSACTION; CREATE TABLE t5_timer (id int NOT NULL PRIMARY KEY, name nvarchar(50) NULL); "
+				+ "INSERT INTO t5_timer VALUES (1, 'a'); INSERT INTO t5_timer VALUES (2, 'b'); COMMIT");
 			dm.ExecuteSimpleSQL("INSERT INTO t5_expired VALUES (2, 'b')");
 			dm.MarkAsExpired("t5_expired");
-			for (int i = 0; i < 70 && (t.NeedTimedRequery || e.Rows.Count < 2); i++)
-				Thread.Sleep(1000);
+			DateTime loaded = many[59].LastRefreshTime;
+			Array.ForEach(many, m => dm.MarkAsExpired(m.TableName));
+			for (int i = 0; i < 7000 && many[0].LastRefreshTime == loaded; i++)
+				Thread.Sleep(10);
+			// new global tables are loaded while the timer walks the cached ones
+			for (int i = 0; many[59].LastRefreshTime == loaded; i++)
+				dm.GetGlobalDataTable("t5_new" + i, "SELECT * FROM t5_expired");
 			Assert.Equal(2, t.Rows.Count);
 			Assert.Equal(2, e.Rows.Count);
+			Assert.Equal(2, many[59].Rows.Count);
 		}
 
 		[Fact]
@@ -147,6 +155,19 @@ namespace Backend.Tests
 			VDataTable v = new VDataTable { TableName = "t5_plain" };
 			Assert.True(dm.FillDataTable(v, "SELECT * FROM t5_plain"));
 			Assert.Equal(2, v.Rows.Count);
+			Assert.True(dm.FillDataTable(v, "SELECT id FROM t5_plain WHERE id = 2"));
+			Assert.Equal(2, ((DataRow)Assert.Single(v.Rows))["id"]);
+			Assert.Equal(v.Columns["id"], Assert.Single(v.PrimaryKey));
+		}
+
+		[Fact]
+		public void ConnectionsAreReleasedAfterEachTable()
+		{
+			Create("t5_pool", false, "a");
+			for (int i = 0; i < 200; i++)
+				Assert.Single(dm.GetDataTable("t5_pool").Rows);
+			for (int i = 0; i < 110; i++)
+				Assert.Single(dm.GetGlobalDataTable("t5_pool" + i, "SELECT * FROM t5_pool").Rows);
 		}
 
 		[Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -8,11 +9,14 @@ namespace Torretra.Helpers.Data
 {
 	/// <summary>
 	/// A data service that runs the SQL batches its subclass supplies; their result sets make one DataSet.
-	/// Values are given to the batches' @parameters in the order the batches first name them.
+	/// Values are given to the batches' @parameters in the order the batches first name them; the variables the batches
+	/// declare are not parameters.
 	/// </summary>
 	public abstract class AbstractSqlDataService : AbstractDataSetService
 	{
 		private static readonly Regex parameter = new Regex(@"(?<![@\w])@\w+", RegexOptions.Compiled);
+		private static readonly Regex declaration = new Regex(@"\bDECLARE\b[^;\r\n]*", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+		private static readonly Regex declared = new Regex(@"(?:\bDECLARE|,)\s*(@\w+)\s+(?:AS\s+)?[A-Z]", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
 		protected AbstractSqlDataService(string name)
 			: base(name)
@@ -60,10 +64,17 @@ namespace Torretra.Helpers.Data
 
 		private List<string> ParameterNames()
 		{
-			List<string> names = new List<string>();
-			foreach (Match m in parameter.Matches(string.Join("\n", SqlBatches)))
+			string sql = string.Join("\n", SqlBatches);
+			HashSet<string> variables = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+			foreach (Match d in declaration.Matches(sql))
 			{
-				if (!names.Contains(m.Value))
+				foreach (Match v in declared.Matches(d.Value))
+					variables.Add(v.Groups[1].Value);
+			}
+			List<string> names = new List<string>();
+			foreach (Match m in parameter.Matches(sql))
+			{
+				if (!names.Contains(m.Value) && !variables.Contains(m.Value))
 					names.Add(m.Value);
 			}
 			return names;

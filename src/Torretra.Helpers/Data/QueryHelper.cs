@@ -40,6 +40,9 @@ namespace Torretra.Helpers.Data
 		#endregion
 
 		#region Tables
+		/// <summary>
+		/// Fills a new table of the type from the SQL, then releases the connection.
+		/// </summary>
 		public static VDataTable GetDataTable(SqlConnection connection, string tableName, string sql, Type dataTableType)
 		{
 			VDataTable table;
@@ -51,19 +54,25 @@ namespace Torretra.Helpers.Data
 		public static bool GetDataTable(SqlConnection connection, string tableName, string sql, Type dataTableType, out VDataTable vTable)
 		{
 			vTable = (VDataTable)Activator.CreateInstance(dataTableType);
-			return vTable.FillTable(tableName, sql, connection);
+			try
+			{
+				return vTable.FillTable(tableName, sql, connection);
+			}
+			finally
+			{
+				ConnectionHelper.ResetConnection(connection);
+			}
 		}
 		#endregion
 
 		#region Batches
 		/// <summary>
-		/// Runs each GO-separated batch of the script; a failing batch is logged and the next one runs.
+		/// Runs each GO-separated batch of the script, then releases the connection; a failing batch is logged and the next one runs.
 		/// The two flags are accepted for the callers and not read.
 		/// </summary>
 		public static void ExecuteSQLBatch(SqlConnection connection, string script, bool flag1, bool flag2)
 		{
-			bool wasClosed = connection.State == ConnectionState.Closed;
-			if (wasClosed)
+			if (connection.State == ConnectionState.Closed)
 				connection.Open();
 			try
 			{
@@ -82,8 +91,7 @@ namespace Torretra.Helpers.Data
 			}
 			finally
 			{
-				if (wasClosed)
-					connection.Close();
+				ConnectionHelper.ResetConnection(connection);
 			}
 		}
 
@@ -99,6 +107,7 @@ namespace Torretra.Helpers.Data
 				log.LogMsg(typeof(QueryHelper), "Executing " + file);
 				ExecuteSQLBatch(connection, File.ReadAllText(file), false, false);
 			}
+			ConnectionHelper.ResetConnection(connection);
 		}
 		#endregion
 	}

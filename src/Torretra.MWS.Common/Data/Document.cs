@@ -1,4 +1,5 @@
 using Torretra.MWS.Common.Interfaces;
+using Torretra.MWS.Common.RelationalModel.Interfaces;
 
 namespace Torretra.MWS.Common.Data
 {
@@ -7,5 +8,13 @@ namespace Torretra.MWS.Common.Data
 	/// </summary>
 	public class Document : BaseObject, IDocument
 	{
+		public Document()
+		{
+		}
+
+		public Document(IClassView classView, Ident objectID, int position)
+			: base(classView, objectID, position)
+		{
+		}
 	}
 }

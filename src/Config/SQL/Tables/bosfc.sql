@@ -1,3 +1,4 @@
+IF NOT EXISTS (SELECT * FROM dbo.sysobjects WHERE id = OBJECT_ID(N'[dbo].[bosfc]') AND OBJECTPROPERTY(id, N'IsUserTable') = 1)
 CREATE TABLE bosfc (
 	ID int NOT NULL PRIMARY KEY,
 	fctno smallint NOT NULL,

@@ -1,3 +1,4 @@
+IF NOT EXISTS (SELECT * FROM dbo.sysobjects WHERE id = OBJECT_ID(N'[dbo].[globaldata_ex]') AND OBJECTPROPERTY(id, N'IsUserTable') = 1)
 CREATE TABLE globaldata_ex (
 	SysName varchar(50) NOT NULL PRIMARY KEY,
 	SQLType int NOT NULL,

@@ -92,7 +92,9 @@ namespace Torretra.MWS.Server.Data
 			try
 			{
 				int colCount = dtTable.Rows.Count;
-				if(colCount < Protocol.MAXROWCOUNT)
+				if(colCount >= Protocol.MAXROWCOUNT)
+					FlushCache(tran);
+				if(dtTable.Rows.Count < Protocol.MAXROWCOUNT)
 				{
 					dtRow = dtTable.NewRow();
 
@@ -104,10 +106,6 @@ namespace Torretra.MWS.Server.Data
 					dtRow["DateTimeCreated"] = DateTime.Now;
 
 					dtTable.Rows.Add(dtRow);
-				}
-				else
-				{
-					FlushCache(tran);
 				}
 		
 			}
