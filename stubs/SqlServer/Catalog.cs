@@ -93,6 +93,9 @@ namespace SqlServerStandIn
 		{
 			var list = new List<ColumnInfo>();
 			bool autoIncrement = (Scalar("SELECT sql FROM sqlite_master WHERE name = @p0 COLLATE NOCASE", table) as string)?.Contains("AUTOINCREMENT") == true;
+			// an identity column SELECT ... INTO copied: its trigger "__identity <table> <column>" numbers the rows
+			string copied = Scalar("SELECT substr(name, length(tbl_name) + 13) FROM sqlite_master WHERE type = 'trigger' AND tbl_name = @p0 COLLATE NOCASE "
+				+ "AND name LIKE '\\_\\_identity %' ESCAPE '\\'", table) as string;
 			using (SqliteCommand cmd = conn.CreateCommand())
 			{
 				cmd.CommandText = "SELECT name, type, \"notnull\", pk FROM pragma_table_info(@t)";
@@ -102,7 +105,7 @@ namespace SqlServerStandIn
 					while (r.Read())
 					{
 						var c = new ColumnInfo { Name = r.GetString(0), Type = SqlTypeInfo.Parse(r.GetString(1)), NotNull = r.GetInt64(2) != 0, IsKey = r.GetInt64(3) > 0 };
-						c.IsIdentity = autoIncrement && c.IsKey && r.GetString(1) == "INTEGER";
+						c.IsIdentity = autoIncrement && c.IsKey && r.GetString(1) == "INTEGER" || c.Name.Equals(copied, StringComparison.OrdinalIgnoreCase);
 						c.NotNull |= c.IsIdentity;
 						list.Add(c);
 					}

@@ -182,16 +182,23 @@ namespace SqlServerStandIn
 			if (meta == null)
 				Query(rewritten, vars, ctx, false, false);
 			var defs = new List<string>();
+			string identity = null;
 			for (int c = 0; c < meta.Count; c++)
 			{
 				SqlTypeInfo type = SqlTypeInfo.Parse(meta[c][1]) ?? (c < items.Count ? CastType(select, items[c][0], items[c][1]) : null) ?? SqlTypeInfo.Of("nvarchar");
 				defs.Add(Rewriter.Quote(meta[c][0]) + " " + type.Declared + (type.IsText ? " COLLATE NOCASE" : ""));
+				// a base identity column selected as it is keeps the property (not when selected twice, nor with a join, GROUP BY or UNION)
+				if (meta[c][2] != null && catalog.GetColumns(meta[c][2]).Exists(k => k.IsIdentity && k.Name.Equals(meta[c][3], StringComparison.OrdinalIgnoreCase)))
+					identity = identity == null && Array.TrueForAll(new[] { "JOIN", "GROUP", "UNION" }, w => Rewriter.Find(select, w, 1) < 0) ? meta[c][0] : "";
 			}
 			if (fmtOnly)
 				return;
 			int changes = Run(() =>
 			{
 				catalog.Exec("CREATE TABLE " + Rewriter.Quote(target) + " (" + string.Join(", ", defs) + ")");
+				if (identity?.Length > 0)
+					catalog.Exec(string.Format("CREATE TRIGGER {0} AFTER INSERT ON {1} WHEN new.{2} IS NULL BEGIN UPDATE {1} SET {2} = (SELECT ifnull(max({2}), 0) + 1 FROM {1}) WHERE rowid = new.rowid; END",
+						Rewriter.Quote("__identity " + target + " " + identity), Rewriter.Quote(target), Rewriter.Quote(identity)));
 				using (SqliteCommand cmd = Command("INSERT INTO " + Rewriter.Quote(target) + " " + sql, vars, ctx))
 					return cmd.ExecuteNonQuery();
 			});

@@ -280,6 +280,14 @@ namespace SqlServerStandIn
 				t.Insert(1, new Token(TokenKind.Word, t[0].IsWord("INSERT") ? "INTO" : "FROM"));
 			if (t[0].IsWord("TRUNCATE"))
 				t[0] = new Token(TokenKind.Word, "DELETE");
+			int open = Routine.ReadName(t, 2, out string table);
+			if (t[0].IsWord("INSERT") && open < t.Count && t[open].IsSymbol("(") && !table.Equals(identityInsert, StringComparison.OrdinalIgnoreCase))
+			{
+				List<ColumnInfo> columns = catalog.GetColumns(table);
+				foreach (int[] c in Rewriter.SplitCommas(t, open + 1, Rewriter.MatchParen(t, open)))
+					if (columns.Exists(k => k.IsIdentity && k.Name.Equals(t[c[0]].Value, StringComparison.OrdinalIgnoreCase)))
+						throw new SqlError(544, "Cannot insert explicit value for identity column in table '" + table + "' when IDENTITY_INSERT is set to OFF.");
+			}
 			var vars = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			string sql = Rewriter.RewriteToText(t, vars);
 			int changes = Run(() =>
@@ -309,6 +317,12 @@ namespace SqlServerStandIn
 					break;
 				case "NOCOUNT":
 					noCount = on;
+					break;
+				case "IDENTITY_INSERT":
+					Routine.ReadName(t, 2, out string table);
+					if (on && !catalog.GetColumns(table).Exists(c => c.IsIdentity))
+						throw new SqlError(8106, "Table '" + table + "' does not have the identity property. Cannot perform SET operation.");
+					identityInsert = on ? table : null;
 					break;
 			}
 		}

@@ -15,6 +15,7 @@ namespace SqlServerStandIn
 		private readonly HashSet<string> functions = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		private bool fmtOnly, browseMode, noCount;
 		private int tranCount;
+		private string identityInsert;
 
 		/// <summary>Opens (creating if needed) the SQLite file; one Engine per client connection.</summary>
 		public Engine(string sqliteFile)
@@ -40,6 +41,7 @@ namespace SqlServerStandIn
 			conn.CreateFunction("newid", () => Guid.NewGuid().ToString().ToUpperInvariant());
 			conn.CreateFunction("__trancount", () => (long)(InTransaction ? tranCount : 0));
 			conn.CreateFunction("__objname", (string n) => ObjectName(n), true);
+			conn.CreateFunction("__hasidentity", (string n) => catalog.GetColumns(n).Exists(c => c.IsIdentity));
 			foreach (string fn in catalog.FunctionNames())
 				RegisterFunction(fn);
 		}
@@ -132,13 +134,14 @@ namespace SqlServerStandIn
 			Run(() => catalog.Exec("ROLLBACK"));
 		}
 
-		/// <summary>A pooled connection's reset: rolls back an open transaction and turns SET options off.</summary>
+		/// <summary>A pooled connection's reset: rolls back an open transaction and turns SET options (IDENTITY_INSERT too) off.</summary>
 		public void ResetSession()
 		{
 			if (raw.sqlite3_get_autocommit(conn.Handle) == 0)
 				catalog.Exec("ROLLBACK");
 			tranCount = 0;
 			fmtOnly = browseMode = noCount = false;
+			identityInsert = null;
 		}
 
 		public void Dispose()

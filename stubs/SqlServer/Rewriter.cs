@@ -215,10 +215,11 @@ namespace SqlServerStandIn
 				case "OBJECTPROPERTY":
 					if (args.Count != 2)
 						return false;
-					string xtype = src[args[1][0]].Value.Equals("IsProcedure", StringComparison.OrdinalIgnoreCase) ? "P" : "U";
+					string property = src[args[1][0]].Value, xtype = property.Equals("IsProcedure", StringComparison.OrdinalIgnoreCase) ? "P" : "U";
 					output.AddRange(Tokens("(CASE WHEN ("));
 					RewriteRange(src, args[0][0], args[0][1], output, variables);
-					output.AddRange(Tokens(") IN (SELECT id FROM sysobjects WHERE xtype = '" + xtype + "') THEN 1 ELSE 0 END)"));
+					output.AddRange(Tokens(") IN (SELECT id FROM sysobjects WHERE xtype = '" + xtype + "'"
+						+ (property.Equals("TableHasIdentity", StringComparison.OrdinalIgnoreCase) ? " AND __hasidentity(name)" : "") + ") THEN 1 ELSE 0 END)"));
 					return true;
 				default:
 					return false;

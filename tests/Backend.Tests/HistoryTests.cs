@@ -70,6 +70,7 @@ namespace Backend.Tests
 			DataTable history = Dm.GetViewBuilderForHistory(row).GetDataTable(cv);
 			Assert.Equal(new object[] { "a", "b" }, Array.ConvertAll(history.Select(null, "title"), r => r["title"]));
 			Assert.Equal(1, Count("i9_hist_h where action = 0 and title = 'a'") * Count("i9_hist_h where action = 1 and title = 'b'"));
+			Assert.Equal(2, Count("i9_hist_h"));
 		}
 
 		[Fact]

@@ -107,8 +107,10 @@ namespace Torretra.MWS.Common.Data.History
 						values += ", @p" + i;
 						cmd.Parameters.AddWithValue("@p" + i, e.Deleted != null ? e.Deleted[i] : e.Row[e.Columns[i]]);
 					}
-					cmd.CommandText = string.Format("insert into {0} ([{1}], [{2}], [{3}]{4}) values (@date, @user, @action{5})", e.View.HistoryTableName,
-						HistoryTable.dateColumnName, HistoryTable.userColumnName, HistoryTable.actionColumnName, names, values);
+					// SELECT ... INTO gave the history table the key's IDENTITY property, if it has one: the key is inserted as it is
+					string identity = string.Format("if objectproperty(object_id(N'{0}'), 'TableHasIdentity') = 1 set identity_insert {0} ", e.View.HistoryTableName);
+					cmd.CommandText = string.Format("{6}on; insert into {0} ([{1}], [{2}], [{3}]{4}) values (@date, @user, @action{5}); {6}off", e.View.HistoryTableName,
+						HistoryTable.dateColumnName, HistoryTable.userColumnName, HistoryTable.actionColumnName, names, values, identity);
 					cmd.ExecuteNonQuery();
 				}
 				catch (Exception ex)
