@@ -280,13 +280,16 @@ namespace SqlServerStandIn
 				t.Insert(1, new Token(TokenKind.Word, t[0].IsWord("INSERT") ? "INTO" : "FROM"));
 			if (t[0].IsWord("TRUNCATE"))
 				t[0] = new Token(TokenKind.Word, "DELETE");
-			int open = Routine.ReadName(t, 2, out string table);
-			if (t[0].IsWord("INSERT") && open < t.Count && t[open].IsSymbol("(") && !table.Equals(identityInsert, StringComparison.OrdinalIgnoreCase))
+			if (t[0].IsWord("INSERT"))
 			{
-				List<ColumnInfo> columns = catalog.GetColumns(table);
-				foreach (int[] c in Rewriter.SplitCommas(t, open + 1, Rewriter.MatchParen(t, open)))
-					if (columns.Exists(k => k.IsIdentity && k.Name.Equals(t[c[0]].Value, StringComparison.OrdinalIgnoreCase)))
-						throw new SqlError(544, "Cannot insert explicit value for identity column in table '" + table + "' when IDENTITY_INSERT is set to OFF.");
+				int open = Routine.ReadName(t, 2, out string table);
+				if (open < t.Count && t[open].IsSymbol("(") && !table.Equals(identityInsert, StringComparison.OrdinalIgnoreCase))
+				{
+					List<ColumnInfo> columns = catalog.GetColumns(table);
+					foreach (int[] c in Rewriter.SplitCommas(t, open + 1, Rewriter.MatchParen(t, open)))
+						if (columns.Exists(k => k.IsIdentity && k.Name.Equals(t[c[0]].Value, StringComparison.OrdinalIgnoreCase)))
+							throw new SqlError(544, "Cannot insert explicit value for identity column in table '" + table + "' when IDENTITY_INSERT is set to OFF.");
+				}
 			}
 			var vars = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 			string sql = Rewriter.RewriteToText(t, vars);

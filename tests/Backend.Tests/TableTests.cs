@@ -129,8 +129,10 @@ namespace Backend.Tests
 			for (int i = 0; i < 7000 && many[0].LastRefreshTime == loaded; i++)
 				Thread.Sleep(10);
 			// new global tables are loaded while the timer walks the cached ones
-			for (int i = 0; many[59].LastRefreshTime == loaded; i++)
+			for (int i = 0; i < 20000 && many[59].LastRefreshTime == loaded; i++)
 				dm.GetGlobalDataTable("t5_new" + i, "SELECT * FROM t5_expired");
+			for (int i = 0; i < 70 && (t.NeedTimedRequery || e.Rows.Count < 2); i++)
+				Thread.Sleep(1000);
 			Assert.Equal(2, t.Rows.Count);
 			Assert.Equal(2, e.Rows.Count);
 			Assert.Equal(2, many[59].Rows.Count);

@@ -76,18 +76,7 @@ namespace Torretra.Helpers.Data
 				connection.Open();
 			try
 			{
-				foreach (string batch in SQLBatchSplitter.SQLQueue(script))
-				{
-					try
-					{
-						using (SqlCommand command = new SqlCommand(batch, connection))
-							command.ExecuteNonQuery();
-					}
-					catch (SqlException ex)
-					{
-						log.LogError(typeof(QueryHelper), "Batch failed: " + ex.Message + "\n" + batch);
-					}
-				}
+				RunBatches(connection, script);
 			}
 			finally
 			{
@@ -96,18 +85,42 @@ namespace Torretra.Helpers.Data
 		}
 
 		/// <summary>
-		/// Runs every *.sql file of the folder in name order; the flag is accepted for the caller and not read.
+		/// Runs every *.sql file of the folder in name order, then releases the connection; the flag is accepted for the caller and not read.
 		/// </summary>
 		public static void ExecuteSQLBatchsFromFolder(SqlConnection connection, string path, bool flag)
 		{
-			string[] files = Directory.GetFiles(path, "*.sql");
-			Array.Sort(files, StringComparer.OrdinalIgnoreCase);
-			foreach (string file in files)
+			if (connection.State == ConnectionState.Closed)
+				connection.Open();
+			try
 			{
-				log.LogMsg(typeof(QueryHelper), "Executing " + file);
-				ExecuteSQLBatch(connection, File.ReadAllText(file), false, false);
+				string[] files = Directory.GetFiles(path, "*.sql");
+				Array.Sort(files, StringComparer.OrdinalIgnoreCase);
+				foreach (string file in files)
+				{
+					log.LogMsg(typeof(QueryHelper), "Executing " + file);
+					RunBatches(connection, File.ReadAllText(file));
+				}
 			}
-			ConnectionHelper.ResetConnection(connection);
+			finally
+			{
+				ConnectionHelper.ResetConnection(connection);
+			}
+		}
+
+		private static void RunBatches(SqlConnection connection, string script)
+		{
+			foreach (string batch in SQLBatchSplitter.SQLQueue(script))
+			{
+				try
+				{
+					using (SqlCommand command = new SqlCommand(batch, connection))
+						command.ExecuteNonQuery();
+				}
+				catch (SqlException ex)
+				{
+					log.LogError(typeof(QueryHelper), "Batch failed: " + ex.Message + "\n" + batch);
+				}
+			}
 		}
 		#endregion
 	}
