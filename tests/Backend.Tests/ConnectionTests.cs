@@ -1,3 +1,4 @@
+using System;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
 using System.Xml;
@@ -55,6 +56,8 @@ namespace Backend.Tests
 			}
 			AssertConnected(dataSource);
 			Assert.Equal(0, dm.GetScalarValue("SELECT COUNT(*) FROM globaldata_ex WHERE SysName = 't4_none'"));
+			Assert.Equal(35, dm.GetScalarValue("SELECT dbo.fnla_const('TransactionState.RolledBack')"));
+			Assert.Equal(DBNull.Value, dm.GetScalarValue("SELECT dbo.fnla_const('TransactionState.Unknown')"));
 		}
 
 		[Fact]
