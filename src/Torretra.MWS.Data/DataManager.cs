@@ -62,8 +62,8 @@ namespace Torretra.MWS.Server.Data
         private DataRow m_currentRow;
         private ViewBuilderForHistory m_lastHistoryBuilder;
         private SqlCommandCollection m_Commands = new SqlCommandCollection();
-        private Dictionary<string, AbstractConnectionProvider> namedConnectionProviders = new Dictionary<string, AbstractConnectionProvider>();
-        private ArrayList expiredTables = new ArrayList();
+        private System.Collections.Concurrent.ConcurrentDictionary<string, AbstractConnectionProvider> namedConnectionProviders = new System.Collections.Concurrent.ConcurrentDictionary<string, AbstractConnectionProvider>();
+        private ArrayList expiredTables = ArrayList.Synchronized(new ArrayList());
 
         internal static DataManager GetInstance()			
 		{
@@ -240,9 +240,9 @@ namespace Torretra.MWS.Server.Data
             catch (SqlException ex)
             {
                 DocumentSQLException docEx = new DocumentSQLException(ex);
-                if (docEx.HasError)
+                if (tran != null && docEx.HasError)
                     tran.Rollback();
-                else
+                else if (tran != null)
                     tran.Commit();
                 throw docEx;
             }
@@ -454,7 +454,7 @@ namespace Torretra.MWS.Server.Data
             if (name != null && name.Length > 0 && name.Trim().ToLower() != "(default)" && name.Trim().ToLower() != "(model)")
             {
                 if (!namedConnectionProviders.ContainsKey(name)) {
-                    namedConnectionProviders.Add(name, new NamedConnectionProvider(name));
+                    namedConnectionProviders.TryAdd(name, new NamedConnectionProvider(name));
                 }
                 conn = namedConnectionProviders[name].Connection;
             }
@@ -907,9 +907,9 @@ namespace Torretra.MWS.Server.Data
                 finally
                 {
                   ConnectionHelper.ResetConnection(conn);
-                  da.Dispose();
                 }
             }
+            da.Dispose();
             return OK;
         }
 
@@ -952,9 +952,9 @@ namespace Torretra.MWS.Server.Data
                 finally
                 {
                     ConnectionHelper.ResetConnection(conn);
-                    da.Dispose();
                 }
             }
+            da.Dispose();
             return OK;
         }
         #endregion // << Read data >>
@@ -1459,7 +1459,8 @@ namespace Torretra.MWS.Server.Data
                     try
                     {
                         BaseObjectHistoryController.RollbackHistory(hisId);
-                        tran.Rollback();
+                        if (tran != null)
+                            tran.Rollback();
                     }
                     catch (SqlException)
                     {
@@ -1706,6 +1707,7 @@ namespace Torretra.MWS.Server.Data
                             {
                                 if (a.IsIdentity)
                                 {
+                                    keyField = a.Name;
                                     parentKeyField = "@" + a.Name;
                                     break;
                                 }
@@ -1918,9 +1920,13 @@ namespace Torretra.MWS.Server.Data
                 if (condition.IndexOf(pattern) >= 0)
                 {
                     object val = row[column.ColumnName,remove];
-                    if (val is string)
+                    if (val is string || val is Guid)
                     {
                         condition = condition.Replace(pattern, "'" + val.ToString().Replace("'", "''") + "'");
+                    }
+                    else if (val is DateTime)
+                    {
+                        condition = condition.Replace(pattern, "'" + ((DateTime)val).ToString("yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture) + "'");
                     }
                     else if (val == null || val == DBNull.Value)
                     {
@@ -2180,7 +2186,8 @@ namespace Torretra.MWS.Server.Data
                                         }
                                     }
                                 }
-                            cmds.DetachAfterUpdate();
+                            if (cmds != null)
+                                cmds.DetachAfterUpdate();
                         }
                     }
                     foreach (var pair in afterSaveCommands)
@@ -2248,6 +2255,8 @@ namespace Torretra.MWS.Server.Data
                         log.LogError(this, "Concurrency error during" + text);
                     }
                     tran.Rollback();
+                    if (hisId != Guid.Empty)
+                        BaseObjectHistoryController.RollbackHistory(hisId);
                     throw;
                 }
                 catch (Exception e)
@@ -2259,6 +2268,8 @@ namespace Torretra.MWS.Server.Data
                     log.LogError(this, e.Message);
                     log.LogException(this, e, true);
                     tran.Rollback();
+                    if (hisId != Guid.Empty)
+                        BaseObjectHistoryController.RollbackHistory(hisId);
                     throw new BaseObjectUpdateException(e);
 
                 }

@@ -46,6 +46,8 @@ namespace SqlServerStandIn
 				name = alias;
 			if (!Types.ContainsKey(name))
 				return null;
+			if (args != null && Types[name].Bytes == 16 && name != "uniqueidentifier")
+				throw new SqlError(2716, "Cannot specify a column width on data type " + name + ".");
 			var t = new SqlTypeInfo { Name = name };
 			string[] parts = args?.Split(',');
 			if (name == "decimal" || name == "numeric")

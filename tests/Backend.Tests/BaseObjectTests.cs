@@ -124,6 +124,8 @@ namespace Backend.Tests
 		public void UpdateBaseObjectInsertsChangesAndDeletes()
 		{
 			BaseObject bo = NewOrder("B", 2);
+			bo.Tables.Add("shown").Columns.Add("x");
+			bo.Tables["shown"].Rows.Add("y");
 			Dm.UpdateBaseObject(order, bo.ObjectID.Rows[0], bo);
 			int key = (int)bo.Tables["o"].Rows[0]["pk_id"];
 			Assert.Equal(1, Count("l", "qty = 2 AND ord_id = " + key));

@@ -27,6 +27,9 @@ namespace Backend.Tests
 				fixture.DataManager.ExecuteSimpleSQL("insert into t7_items select n, n % 3, n % 2 + 1 from (select a.n * 1000 + b.n * 100 + c.n * 10 + e.n + 1 as n from " + d + " a, " + d + " b, " + d + " c, " + d + " e) x where n <= 3000");
 				fixture.Global.Model.AddClass(View("t7_item", "pk_id,grp,c_id", Attr("title", "", "c_id.t7_groups.title"), Attr("twice", "pk_id * 2", ""), Attr("blank", "", "")));
 				fixture.Global.Model.AddClass(View("t7_bad", "code,pk_id"));
+				ClassView pair = View("t7_pair", "pk_id,grp");
+				((ClassAttribute)pair.Attributes[1]).IsKey = true;
+				fixture.Global.Model.AddClass(pair);
 				made = true;
 			}
 		}
@@ -80,6 +83,7 @@ namespace Backend.Tests
 
 			Assert.Equal(new[] { "0", "1", "2" }, p.GetDistinctColumnVals("grp"));
 			Assert.Equal(new[] { 42 }, Ids(p.Find(new object[] { 42 })));
+			Assert.Equal(new[] { 42 }, Ids(Provider("t7_pair", "").Find(new object[] { 42, null })));
 		}
 
 		[Fact]

@@ -38,7 +38,9 @@ namespace Backend.Tests
 					"INSERT INTO t6_detail VALUES (11, 1); INSERT INTO t6_detail VALUES (21, 2); INSERT INTO t6_detail VALUES (22, 2)",
 					"CREATE PROCEDURE t6_sel @master int, @name nvarchar(20) AS SELECT d.id FROM t6_detail d JOIN t6_master m ON m.id = d.master_id WHERE d.master_id >= @master AND m.name = @name ORDER BY d.id",
 					"CREATE PROCEDURE t6_xml @id int AS SELECT '<r><m><name>' + name + '</name></m></r>' FROM t6_master WHERE id = @id",
-					"CREATE PROCEDURE t6_fail AS SELECT * FROM t6_nowhere"
+					"CREATE PROCEDURE t6_fail AS SELECT * FROM t6_nowhere",
+					"CREATE TABLE t6_quote (id int PRIMARY KEY, name nvarchar(20), up int)",
+					"INSERT INTO t6_quote VALUES (1, 'o''b', NULL); INSERT INTO t6_quote VALUES (2, 'b', 2)"
 				})
 					fixture.DataManager.ExecuteSimpleSQL(sql);
 				created = true;
@@ -68,6 +70,12 @@ namespace Backend.Tests
 
 			Assert.Equal(new[] { 2 }, Ids(ds.Tables["t6_master"]));
 			Assert.Equal(new[] { 21, 22 }, Ids(ds.Tables["t6_detail"]));
+
+			ds = (DataSet)Service("CashedDataService", "t6_master,t6_detail").GetData(new object[] { "name = 'zz'", "master_id = [t6_master].[id]" });
+			Assert.Empty(ds.Tables["t6_detail"].Rows);
+			ds = (DataSet)Service("CashedDataService", "t6_quote,t6_master,t6_detail").GetData(new object[] { "", "name = [t6_quote].[name]", "master_id = [t6_quote].[up]" });
+			Assert.Equal(new[] { 2 }, Ids(ds.Tables["t6_master"]));
+			Assert.Equal(new[] { 21, 22 }, Ids(ds.Tables["t6_detail"]));
 		}
 
 		[Fact]
@@ -91,6 +99,7 @@ namespace Backend.Tests
 			DataSet ds = (DataSet)Service("ProcedureBasedXmlDataService", "t6_xml").GetData(new object[] { 2 });
 
 			Assert.Equal("b", ds.Tables["m"].Rows[0]["name"]);
+			Assert.Empty(((DataSet)Service("ProcedureBasedXmlDataService", "t6_xml").GetData(new object[] { 9 })).Tables);
 		}
 
 		[Fact]

@@ -75,6 +75,38 @@ namespace Backend.Tests
 		}
 
 		[Fact]
+		public void HistoryIsReadByTheViewsOwnKeyOrThroughItsRelatedFilter()
+		{
+			Dm.ExecuteSimpleSQL("create table i9_rel_h (code int, master int, title nvarchar(50)); insert into i9_rel_h values (1, 5, 'a'); insert into i9_rel_h values (2, 5, 'b'); insert into i9_rel_h values (5, 9, 'c')");
+			ClassView cv = new ClassView { Name = "i9_rel", TableName = "i9_rel", HistoryTableName = "i9_rel_h", SupportsHistory = true };
+			cv.Attributes.Add(new ClassAttribute { Name = "code", IsTableField = true, IsKey = true, SqlDbType = SqlDbType.Int, Size = 4 });
+			cv.Attributes.Add(new ClassAttribute { Name = "title", IsTableField = true, SupportsHistory = true });
+			DataTable rows = new DataTable("i9_rel");
+			rows.Columns.Add("code", typeof(int));
+			rows.Columns.Add("pk_id", typeof(int));
+			DataRow own = rows.Rows.Add(5, 0);
+			DataRow parent = rows.Rows.Add(0, 5);
+
+			Assert.Equal("c", ((DataRow)Assert.Single(Dm.GetViewBuilderForHistory(own).GetDataTable(cv).Rows))["title"]);
+			cv.RelatedFilter = "master = {@pk_id}";
+			Assert.Equal(new object[] { "a", "b" }, Array.ConvertAll(Dm.GetViewBuilderForHistory(parent).GetDataTable(cv).Select(null, "title"), r => r["title"]));
+		}
+
+		[Fact]
+		public void HistoryTableTakesKeyWithHistoryTextColumnsAndAttributesOutsideTheTable()
+		{
+			ClassView cv = Class("i9_kinds", true, "title");
+			((ClassAttribute)cv.Attributes[0]).SupportsHistory = true;
+			int key = (int)Save(cv, -1, "a", 1)["pk_id"];
+			Dm.ExecuteSimpleSQL("alter table i9_kinds add memo ntext");
+			cv.Attributes.Add(new ClassAttribute { Name = "memo", IsTableField = true, SupportsHistory = true });
+			cv.Attributes.Add(new ClassAttribute { Name = "shown", SupportsHistory = true });
+			Save(cv, key, "b", 2);
+			Assert.Equal(1, Columns("i9_kinds_h", "memo"));
+			Assert.Equal(2, Count("i9_kinds_h where pk_id = " + key));
+		}
+
+		[Fact]
 		public void HistoryTableFollowsClassWhenAttributeGainsHistory()
 		{
 			ClassView cv = Class("i9_follow", true, "title");
@@ -121,6 +153,10 @@ namespace Backend.Tests
 				Protocol.WriteToCach(i, "i9_full", "n", TypeAction.Create);
 			Protocol.FlushCache();
 			Assert.Equal(1005, Count("p_Log where ClassName = 'i9_full'"));
+
+			System.Threading.Tasks.Parallel.For(0, 3000, i => Protocol.WriteToCach(i, "i9_par", "n", TypeAction.Create));
+			Protocol.FlushCache();
+			Assert.Equal(3000, Count("p_Log where ClassName = 'i9_par'"));
 		}
 
 		[Fact]

@@ -210,20 +210,29 @@ namespace Backend.Tests
 		[Fact]
 		public void DeadlockedUpdateIsRetried()
 		{
-			Create("t5_dl", false, "a");
-			VDataTable t = dm.GetDataTable("t5_dl");
-			t.Rows.Add(2, "b");
-			SqlConnection blocker = dm.SQLConGlobal;
-			SqlTransaction tran = blocker.BeginTransaction();
-			dm.ExecuteSimpleSQL(tran, "INSERT INTO t5_dl VALUES (3, 'c')");
-			Task release = Task.Delay(7000).ContinueWith(_ =>
+			Func<VDataTable, bool>[] saves =
 			{
-				tran.Commit();
-				blocker.Close();
-			});
-			Assert.True(dm.UpdateDataTableEx(t));
-			release.Wait();
-			Assert.Equal("1a,2b,3c", Rows("t5_dl"));
+				t => dm.UpdateDataTableEx(t),
+				t => dm.SimpleUpdateDataTable(t, t.TableName),
+				t => dm.SimpleUpdateDataTable(t, t.Select(), t.TableName)
+			};
+			for (int i = 0; i < saves.Length; i++)
+			{
+				Create("t5_dl" + i, false, "a");
+				VDataTable t = dm.GetDataTable("t5_dl" + i);
+				t.Rows.Add(2, "b");
+				SqlConnection blocker = dm.SQLConGlobal;
+				SqlTransaction tran = blocker.BeginTransaction();
+				dm.ExecuteSimpleSQL(tran, "INSERT INTO t5_dl" + i + " VALUES (3, 'c')");
+				Task release = Task.Delay(7000).ContinueWith(_ =>
+				{
+					tran.Commit();
+					blocker.Close();
+				});
+				Assert.True(saves[i](t));
+				release.Wait();
+				Assert.Equal("1a,2b,3c", Rows("t5_dl" + i));
+			}
 		}
 
 		[Fact]

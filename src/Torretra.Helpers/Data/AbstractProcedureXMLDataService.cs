@@ -22,7 +22,8 @@ namespace Torretra.Helpers.Data
 			foreach (DataRow row in base.GetDataSet(param).Tables[0].Rows)
 				xml.Append(row[0]);
 			DataSet ds = new DataSet();
-			ds.ReadXml(new StringReader(xml.ToString()));
+			if (xml.Length > 0)
+				ds.ReadXml(new StringReader(xml.ToString()));
 			return ds;
 		}
 	}

@@ -74,7 +74,7 @@ namespace Torretra.Helpers.Data
 			List<string> names = new List<string>();
 			foreach (Match m in parameter.Matches(sql))
 			{
-				if (!names.Contains(m.Value) && !variables.Contains(m.Value))
+				if (!names.Exists(n => string.Equals(n, m.Value, StringComparison.OrdinalIgnoreCase)) && !variables.Contains(m.Value))
 					names.Add(m.Value);
 			}
 			return names;

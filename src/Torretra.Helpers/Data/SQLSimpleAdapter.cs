@@ -66,6 +66,14 @@ namespace Torretra.Helpers.Data
 					adapter.AcceptChangesDuringUpdate = false;
 					if ((m_ResyncInsert || m_ResyncUpdate) && m_Keys == null)
 						m_Keys = adapter.FillSchema(new DataTable(), SchemaType.Source).PrimaryKey;
+					DataColumn identityKey = m_ResyncInsert ? Array.Find(m_Keys, k => k.AutoIncrement) : null;
+					if (identityKey != null)
+					{
+						// the new identity read in the insert's own scope, not the session's last one (a trigger's)
+						adapter.InsertCommand = adapter.InsertCommand.Clone();
+						adapter.InsertCommand.CommandText += "; select SCOPE_IDENTITY() as [" + identityKey.ColumnName + "]";
+						adapter.InsertCommand.UpdatedRowSource = UpdateRowSource.FirstReturnedRecord;
+					}
 					adapter.RowUpdated += OnRowUpdated;
 					int count = rows != null ? adapter.Update(rows) : adapter.Update(table);
 					transaction.Commit();
@@ -95,10 +103,8 @@ namespace Torretra.Helpers.Data
 			string where = string.Empty;
 			for (int i = 0; i < m_Keys.Length; i++)
 			{
-				bool identity = insert && m_Keys[i].AutoIncrement;
-				where += (i > 0 ? " and [" : "[") + m_Keys[i].ColumnName + "] = " + (identity ? "@@IDENTITY" : "@k" + i);
-				if (!identity)
-					command.Parameters.AddWithValue("@k" + i, e.Row[m_Keys[i].ColumnName]);
+				where += (i > 0 ? " and [" : "[") + m_Keys[i].ColumnName + "] = @k" + i;
+				command.Parameters.AddWithValue("@k" + i, e.Row[m_Keys[i].ColumnName]);
 			}
 			command.CommandText = "select * from " + m_TableName + " where " + where;
 			DataTable fresh = new DataTable();

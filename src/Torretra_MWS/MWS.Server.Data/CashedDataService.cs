@@ -40,8 +40,10 @@ namespace Torretra.MWS.Server.Data
                 string field = m.Groups["field"].Value;
                 if (this.currentRow.Table.Columns.Contains(field))
                 {
+                    if (currentRow[field] == DBNull.Value)
+                        return "NULL";
                     if (this.currentRow.Table.Columns[field].DataType == typeof(String))
-                        return '\'' + currentRow[field].ToString() + '\'';
+                        return '\'' + currentRow[field].ToString().Replace("'", "''") + '\'';
                     return currentRow[field].ToString();
                 }
                 else
@@ -100,6 +102,8 @@ namespace Torretra.MWS.Server.Data
                         }
                     }
                 }
+                if (res == null)
+                    res = sourceTbl.Clone();
                 if (res.TableName == null || res.TableName == string.Empty)
                     res.TableName = currTblName;
                 newDS.Tables.Add(res);

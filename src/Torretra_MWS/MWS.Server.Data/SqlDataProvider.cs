@@ -94,7 +94,7 @@ namespace Torretra.MWS.Server.Data
             string flt = string.Empty;
             for (i = 0; (i < _key_fields.Length) && (i < keys.Length); i++)
             {
-                if ((i > 0) && (flt.Length > 0))
+                if ((i > 0) && (flt.Length > 0) && (keys[i] != null) && (keys[i] != DBNull.Value))
                     flt += " and ";
                 if ((keys[i] != null) && (keys[i] != DBNull.Value))
                     flt += string.Concat(_key_fields[i], "=@fld", i.ToString());
@@ -395,12 +395,12 @@ namespace Torretra.MWS.Server.Data
                             for (int i = 0; i < cnt; i++)
                             {
                                 string curr_order = ss[i].Trim();
-                                bool desc_dir = curr_order.EndsWith(DESC);
+                                bool desc_dir = curr_order.EndsWith(" " + DESC);
                                 _sort_direction_desc_list[i] = desc_dir;
                                 if (desc_dir)
                                     curr_order = curr_order.Remove(curr_order.Length - DESC.Length - 1);
                                 else
-                                    if (curr_order.EndsWith(ASC))
+                                    if (curr_order.EndsWith(" " + ASC))
                                     curr_order = curr_order.Remove(curr_order.Length - ASC.Length - 1);
                                 _sort_list[i] = curr_order.Trim();
                             }

@@ -21,7 +21,7 @@ namespace Torretra.MWS.Server.Data
         {
             if (_row == null) return null;
             SqlCommand cmd = new SqlCommand();
-            string sql = "select pk_id ";
+            string sql = "select ";
             string from = view.HistoryTableName;
             string where = " from " + from + " where ";
             string key_separator = "";
@@ -33,7 +33,7 @@ namespace Torretra.MWS.Server.Data
                     // create parameters if key attribute is found. Create parameter using class_name.attr_name
                     SqlDbType type = att.SqlDbType;
                     SqlParameter p = cmd.Parameters.Add("@" + att.Name, type, att.Size, att.Name);
-                    if (view.TableName == view.TableName)
+                    if (string.IsNullOrEmpty(view.RelatedFilter))
                         where += key_filter + att.Name + "=" + p.ParameterName;
                     else
                     {

@@ -205,7 +205,8 @@ where  device_no = 0 and (c.lang = {1} or (c.lang = 1033 and not exists(select 1
 					{
 						DataRow row;
 						row = folderTable.NewRow();
-						row["lang"] = Convert.ToInt16(language);
+						short languageNo;
+						row["lang"] = short.TryParse(language, out languageNo) ? (object)languageNo : DBNull.Value;
 						row["ID"] = Convert.ToInt32(entry.Key);
 						row["fctno"] = Convert.ToInt16(entry.Key);
 						row["fcttext"] = folderNode.Description == null ? string.Empty : folderNode.Description.Trim();

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Runtime.CompilerServices;
 
 using Torretra.MWS.Common.RelationalModel.Interfaces;
 using Torretra.MWS.Common.Data;
@@ -30,6 +31,7 @@ namespace Torretra.MWS.Server.Data
 
 		// Внутренний метод создания DataSet.
 		// Формирует DataSet, формирует все необходимы комманды.
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		static private DataSet ProtocolDataSet(SqlTransaction tran)
 		{
 
@@ -83,6 +85,7 @@ namespace Torretra.MWS.Server.Data
 			return WriteToCach(objectID, className, objectName, tAction, null);
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		static public int WriteToCach(int objectID, string className, string objectName, TypeAction tAction, SqlTransaction tran)
 		{
 			DataSet ds = null;
@@ -117,6 +120,7 @@ namespace Torretra.MWS.Server.Data
 			return dtTable.Rows.Count;
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		static public bool RollbackPreviousWrite()
 		{
 			if (ds != null)
@@ -172,6 +176,7 @@ namespace Torretra.MWS.Server.Data
 		}
 
 		// Сохраняет изменения в базе данных.
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		static public void FlushCache(SqlTransaction tran)
 		{
 			if (ds != null && ds.Tables[LogTable].Rows.Count > 0)

@@ -71,7 +71,7 @@ namespace Torretra.MWS.Server.Data
                         {
                             DropTable();
                             CreateTable();
-                            return TakenAction.None;
+                            return TakenAction.Drop | TakenAction.Create;
                         }
                     }
 
@@ -123,7 +123,7 @@ namespace Torretra.MWS.Server.Data
                     bFirst = false;
                     foreach(IAttribute attr in classView.Attributes)
                     {
-                        if (!columns.Contains(attr.Name) && attr.SupportsHistory)
+                        if (!columns.Contains(attr.Name) && attr.SupportsHistory && attr.IsTableField)
                         {
                             // attribute support history and not alreay in the table
                             string strGetDef =
@@ -139,12 +139,13 @@ namespace Torretra.MWS.Server.Data
                             switch (typeCat)
                             {
                                 case 99: // Ntext
+                                case 35: // Text
+                                    break;
                                 case 231: // NVarchar
                                 case 239: // NChar
                                     Int16 l1 = (Int16)((Int16)table.Rows[0]["length"]/2);
                                     sbAdd.AppendFormat(" ({0})", l1);
                                     break;
-                                case 35: // Text
                                 case 167: // Varchar
                                 case 175: // Char
                                     Int16 l2 = (Int16)table.Rows[0]["length"];
@@ -243,7 +244,7 @@ namespace Torretra.MWS.Server.Data
 
             foreach(IAttribute attr in classView.Attributes)
             {
-                if (attr.SupportsHistory && attr.IsTableField)
+                if (attr.SupportsHistory && attr.IsTableField && !attr.IsKey)
                     sb.AppendFormat(" ,{0}", attr.Name);
             }
             sb.AppendFormat(" into {0} from {1} where 1=-1", classView.HistoryTableName, classView.TableName);
