@@ -79,10 +79,10 @@ namespace Torretra.MWS.Server.Data
 
             String ret = String.Empty;
 
-            Object obJ = ConfigTree.AppSetting(tmpl);
-            if (obJ != null)
+            Object value = ConfigTree.AppSetting(tmpl);
+            if (value != null)
             {
-                ret = obJ.ToString();
+                ret = value.ToString();
             }
             return ret;
         }
