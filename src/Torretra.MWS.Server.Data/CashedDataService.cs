@@ -127,8 +127,8 @@ namespace Torretra.MWS.Server.Data
                         foreach (DataRow row in t.Rows)
                         {
                             CurrentRow crow = new CurrentRow(row);
-                            MatchEvaluator MyEvaluator = new MatchEvaluator(crow.Replace);
-                            newFilters.Add(r.Replace(_filter, MyEvaluator));
+                            MatchEvaluator evaluator = new MatchEvaluator(crow.Replace);
+                            newFilters.Add(r.Replace(_filter, evaluator));
                         }
                     filters = newFilters;
                 }

@@ -1047,7 +1047,7 @@ namespace Torretra.MWS.Server.Data
         }
         #endregion // << Update data >>
         
-        #region  Prosedures able request data
+        #region  Procedures able to request data
 
         public DataSet ExecuteSP(string spName, SqlParameter[] parameters)
         {
@@ -1060,16 +1060,16 @@ namespace Torretra.MWS.Server.Data
             return (DataSet)(obj as DataSet);
         }
 
-        #endregion // tabular Prosedures able request data
+        #endregion // tabular Procedures able to request data
 
         #region Refresh
 
         private void OnTimer(object state)
         {
-            RefresfGlobalTables();
+            RefreshGlobalTables();
         }
 
-        private void RefresfGlobalTables() {
+        private void RefreshGlobalTables() {
             if(m_DataSet==null)
                 return;
 
@@ -1298,16 +1298,16 @@ namespace Torretra.MWS.Server.Data
 
             }
             
-            string[] keyFieldsar = keyFields.Split(',');
+            string[] keyFieldArray = keyFields.Split(',');
                 
             string filter = class_view.Filter;
-            String aditSql = class_view.SqlAdditionalData;
+            String additionalSql = class_view.SqlAdditionalData;
             string name = className; 
                 
-            if (aditSql == null)
-                    aditSql = string.Empty;
-            if (aditSql.Length > 0 || plusFields.Length > 0)
-                tableOrView =String.Format("(select {0}.* {2} from {0} {1}) as {0}", tableOrView, aditSql,plusFields);
+            if (additionalSql == null)
+                    additionalSql = string.Empty;
+            if (additionalSql.Length > 0 || plusFields.Length > 0)
+                tableOrView =String.Format("(select {0}.* {2} from {0} {1}) as {0}", tableOrView, additionalSql,plusFields);
             if (additionalFilter != null && additionalFilter.Trim() != "")
             {
                 if (filter != null && filter.Trim() != "")
@@ -1323,7 +1323,7 @@ namespace Torretra.MWS.Server.Data
                                                     available,
                                                     tableOrView,
                                                     filter,
-                                                    keyFieldsar,
+                                                    keyFieldArray,
                                                     class_view.ConnectionName);
 
         }
@@ -1731,7 +1731,7 @@ namespace Torretra.MWS.Server.Data
                             if (parentKeyField != null &&
                                 cmds.LoadCommand.Parameters.Contains(parentKeyField))
                             {
-                                bool nes = true;
+                                bool resetParentKey = true;
                                 if (ids)
                                 {
                                     foreach (RelationAttribute ra in curclass.RelationAttributes)
@@ -1740,27 +1740,27 @@ namespace Torretra.MWS.Server.Data
                                             string.Compare(ra.ClassAttributeName1, keyField,
                                                            StringComparison.InvariantCultureIgnoreCase) == 0)
                                         {
-                                            nes = false;
+                                            resetParentKey = false;
                                         }
                                     }
                                 }
-                                if (nes)
+                                if (resetParentKey)
                                     cmds.LoadCommand.Parameters[parentKeyField].Value = DBNull.Value;
                             }
-                            DataSet indexErrors1 = new DataSet();
+                            DataSet duplicates = new DataSet();
                             
-                            SqlConnection conSql1 = this.GetSQLConnectionByName(curclass.ConnectionName);
+                            SqlConnection conSql = this.GetSQLConnectionByName(curclass.ConnectionName);
                             try
                             {
-                                SqlHelper.FillDataset(conSql1, cmds.LoadCommand, indexErrors1, new string[] {t}, null);
+                                SqlHelper.FillDataset(conSql, cmds.LoadCommand, duplicates, new string[] {t}, null);
                             	cmds.LoadCommand.Connection = null;
                             }
                             finally
                             {
-                                ResetConnection(conSql1);
+                                ResetConnection(conSql);
                             }
                             
-                            if (indexErrors1.Tables[t].Rows.Count > 0)
+                            if (duplicates.Tables[t].Rows.Count > 0)
                             {
                                 throw new BaseObjectCheckException("Check error!", cv.Name, null, null, BaseObjectCheckException.BaseObjectCheckType.UniquenessError);
                             }
@@ -1944,9 +1944,9 @@ namespace Torretra.MWS.Server.Data
             string tableAlias = relation.TableAlias;
             if (relation.SqlViewName != null && relation.SqlViewName != string.Empty)
                 tableOrView = relation.SqlViewName;
-            string aditSql = relation.SqlAdditionalData;
-            if (aditSql == null)
-                aditSql = string.Empty;
+            string additionalSql = relation.SqlAdditionalData;
+            if (additionalSql == null)
+                additionalSql = string.Empty;
             string plusFields = string.Empty;
             foreach (IAttribute a in relation.Attributes)
             {
@@ -1969,9 +1969,9 @@ namespace Torretra.MWS.Server.Data
 
             string filter = relation.Filter != null && relation.Filter.Trim().Length > 0 ? relation.Filter : "1=1";
             string table = relation.TableName;
-            if (forselect && (aditSql.Length > 0 || plusFields.Length>0))
+            if (forselect && (additionalSql.Length > 0 || plusFields.Length>0))
             {
-                table = string.Format(partsqlPlus, tableOrView, aditSql, tableAlias, plusFields);
+                table = string.Format(partsqlPlus, tableOrView, additionalSql, tableAlias, plusFields);
             }
 
             return string.Format(partSql, table, condition, filter);
@@ -2025,10 +2025,10 @@ namespace Torretra.MWS.Server.Data
             DataSet res = null;
 
             int updcount = 0;
-            bool Repeat;
+            bool repeat;
             do
             {
-                Repeat = false;
+                repeat = false;
                 SqlConnection conn = GetSQLConnectionByName(cv.ConnectionName);
                 SqlTransaction tran = conn.BeginTransaction();
                 Guid hisId = Guid.Empty;
@@ -2043,9 +2043,9 @@ namespace Torretra.MWS.Server.Data
                     if(baseobj is BaseObject)
                         DeleteChildRelationsIfNeed(cv, baseobj.Tables[0], baseobj, tran);
 
-                    bool bSpecialProcOnly = true;
+                    bool bMainTableFirst = true;
                     if (baseobj.Tables.Count > 0 && baseobj.Tables[0].Rows.Count == 1 && baseobj.Tables[0].Rows[0].RowState == DataRowState.Deleted)
-                        bSpecialProcOnly = false;
+                        bMainTableFirst = false;
 
                     hisId = BaseObjectHistoryController.SaveItemsHistory(cmdCol, baseobj, cv);
 
@@ -2053,12 +2053,12 @@ namespace Torretra.MWS.Server.Data
                     for (int i = 0; i < baseobj.Tables.Count + 1; i++)
                     {
                         DataColumnChangeEventHandler h = null;
-                        if (bSpecialProcOnly || i != 0)
+                        if (bMainTableFirst || i != 0)
                         {
-                            if (bSpecialProcOnly && i == baseobj.Tables.Count)
+                            if (bMainTableFirst && i == baseobj.Tables.Count)
                                 break;
                             DataTable table = null;
-                            if (!bSpecialProcOnly && i == baseobj.Tables.Count)
+                            if (!bMainTableFirst && i == baseobj.Tables.Count)
                             {
                                 table = baseobj.Tables[0];
                             }
@@ -2231,15 +2231,15 @@ namespace Torretra.MWS.Server.Data
                     if(ConnectionHelper.IsDeadlock(ex) && updcount <= ConnectionHelper.MaxDeadLockRepeat)
                     {
                         object temp = Torretra.Core.Configuration.ConfigTree.AppSetting("DeadlockRetryPeriodRate");
-                        int dealokRetryPeriod = 100;
+                        int deadlockRetryPeriod = 100;
 
-                        if (temp == null || !int.TryParse(temp.ToString(), out dealokRetryPeriod)) {
-                            dealokRetryPeriod = 100;
+                        if (temp == null || !int.TryParse(temp.ToString(), out deadlockRetryPeriod)) {
+                            deadlockRetryPeriod = 100;
                         }
 
                         updcount++;
-                        Thread.Sleep(dealokRetryPeriod * updcount);
-                        Repeat = true;
+                        Thread.Sleep(deadlockRetryPeriod * updcount);
+                        repeat = true;
                         log.LogWarn(this, "Deadlock occured while " + text + ". New attempt will be performed.");
 
                     }
@@ -2281,7 +2281,7 @@ namespace Torretra.MWS.Server.Data
                     conn.Close();
                     conn.Dispose();
                 }
-            } while (Repeat);
+            } while (repeat);
             return res;
 
         }

@@ -37,7 +37,7 @@ namespace Torretra.MWS.Server.Data
 
         #endregion
 
-        #region contructors
+        #region constructors
 
         private HistoryTable(IClassView classView, DataManager dataManager)
         {
@@ -57,8 +57,8 @@ namespace Torretra.MWS.Server.Data
         private TakenAction Validate()
         {
             TakenAction action = TakenAction.None;
-            bool bTableExist = TableExist();
-            if (classView.SupportsHistory && FiledsSupportsHistory())
+            bool bTableExist = TableExists();
+            if (classView.SupportsHistory && FieldsSupportHistory())
             {
                 // Table allowed
                 if (bTableExist)
@@ -67,7 +67,7 @@ namespace Torretra.MWS.Server.Data
 
                     foreach(IAttribute attr in classView.Attributes)
                     {
-                        if (attr.IsKey && (!columns.Contains(attr.Name) || !ColumnsAreIndentical(attr.Name)))
+                        if (attr.IsKey && (!columns.Contains(attr.Name) || !ColumnsAreIdentical(attr.Name)))
                         {
                             DropTable();
                             CreateTable();
@@ -77,10 +77,10 @@ namespace Torretra.MWS.Server.Data
 
                     // drop obsol fields
                     StringBuilder sbDrop = new StringBuilder();
-                    bool bFirst = false;
+                    bool bNotFirst = false;
                     foreach(string column in columns)
                     {
-                        bool bDone = true;
+                        bool bObsolete = true;
                         foreach (IAttribute attr in classView.Attributes)
                         {
                             if (attr.Name.Equals(column, StringComparison.InvariantCultureIgnoreCase))
@@ -88,14 +88,14 @@ namespace Torretra.MWS.Server.Data
                                 if (!(attr.IsTableField && (attr.SupportsHistory || attr.IsKey)))
                                     break;
 
-                                bDone = !ColumnsAreIndentical(attr.Name);
+                                bObsolete = !ColumnsAreIdentical(attr.Name);
                                 break;
                             }
                         }
-                        if (bDone)
+                        if (bObsolete)
                         {
-                            sbDrop.AppendFormat("{0}{1}", bFirst ? " ," : " ", column);
-                            bFirst = true;
+                            sbDrop.AppendFormat("{0}{1}", bNotFirst ? " ," : " ", column);
+                            bNotFirst = true;
                         }
                     }
                     if (sbDrop.Length != 0)
@@ -120,7 +120,7 @@ namespace Torretra.MWS.Server.Data
                     // Add missing fields
                     columns = GetColumns();
                     StringBuilder sbAdd = new StringBuilder();
-                    bFirst = false;
+                    bNotFirst = false;
                     foreach(IAttribute attr in classView.Attributes)
                     {
                         if (!columns.Contains(attr.Name) && attr.SupportsHistory && attr.IsTableField)
@@ -135,7 +135,7 @@ namespace Torretra.MWS.Server.Data
                             VDataTable table = dataManager.GetDataTable("temp", strGetDef);
                             String tp = (String)table.Rows[0]["name"];
                             Byte typeCat = (Byte)table.Rows[0]["xtype"];
-                            sbAdd.AppendFormat("{0} {1} {2}", bFirst ? "," : "", attr.Name, tp);
+                            sbAdd.AppendFormat("{0} {1} {2}", bNotFirst ? "," : "", attr.Name, tp);
                             switch (typeCat)
                             {
                                 case 99: // Ntext
@@ -152,7 +152,7 @@ namespace Torretra.MWS.Server.Data
                                     sbAdd.AppendFormat(" ({0})", l2);
                                     break;
                             }
-                            bFirst = true;
+                            bNotFirst = true;
                         }
                     }
                     if (sbAdd.Length != 0)
@@ -190,7 +190,7 @@ namespace Torretra.MWS.Server.Data
             return action;
         }
 
-        private bool TableExist()
+        private bool TableExists()
         {
             string strSearch = String.Format("select count(*) from dbo.sysobjects where id = object_id(N'[dbo].[{0}]') and OBJECTPROPERTY(id, N'IsUserTable') = 1", classView.HistoryTableName);
             int numRes = (int)dataManager.GetScalarValue(strSearch);
@@ -221,7 +221,7 @@ namespace Torretra.MWS.Server.Data
             }
         }
 
-        private bool FiledsSupportsHistory()
+        private bool FieldsSupportHistory()
         {
             foreach(IAttribute attr in classView.Attributes)
             {
@@ -280,7 +280,7 @@ namespace Torretra.MWS.Server.Data
             }
         }
 
-        private bool ColumnsAreIndentical(string columnName)
+        private bool ColumnsAreIdentical(string columnName)
         {
             string strSearch = string.Format("select count(*) " +
                                              "from syscolumns s1 " +

@@ -94,8 +94,8 @@ namespace Torretra.MWS.Server.Data
 			DataTable dtTable = ds.Tables[0];
 			try
 			{
-				int colCount = dtTable.Rows.Count;
-				if(colCount >= Protocol.MAXROWCOUNT)
+				int rowCount = dtTable.Rows.Count;
+				if(rowCount >= Protocol.MAXROWCOUNT)
 					FlushCache(tran);
 				if(dtTable.Rows.Count < Protocol.MAXROWCOUNT)
 				{
@@ -147,24 +147,24 @@ namespace Torretra.MWS.Server.Data
 			string className = obj.ClassView.Name;
 			string objectName = "";
 
-			string pkName = null;
+			string nameAttribute = null;
 			// search for name attribute
 			foreach (IAttribute attr in obj.ClassView.Attributes)
 			{
 				if (attr.IsName)
 				{
-					pkName = attr.Name;
+					nameAttribute = attr.Name;
 					break;
 				}
 			}
 
-			if (pkName == null)
+			if (nameAttribute == null)
 			{
 				objectName = obj.ObjectID.ID.ToString();
 			}
-			else if (obj.ObjectID.Columns.Contains(pkName))
+			else if (obj.ObjectID.Columns.Contains(nameAttribute))
 			{
-				objectName = obj.ObjectID.Rows[obj.Position][pkName].ToString();
+				objectName = obj.ObjectID.Rows[obj.Position][nameAttribute].ToString();
 			}
 
 			return WriteToCach(objectID, className, objectName, tAction);

@@ -44,9 +44,9 @@ namespace Torretra.MWS.Server.Data
             // if half_records_passed == true then it uses the second half of the records otherwise the first half
             string keyNormalSort = ComposeSort(half_records_passed);
             string keyReverseSort = ComposeSort(!half_records_passed);
-            int topCount1 = half_records_passed ? Count - from : count + from;
+            int topCount = half_records_passed ? Count - from : count + from;
             string realSort = ComposeSort(false);
-            string ret = string.Format(SQL_middlerecords_template, count, topCount1, sql, keyNormalSort, keyReverseSort, realSort);
+            string ret = string.Format(SQL_middlerecords_template, count, topCount, sql, keyNormalSort, keyReverseSort, realSort);
             return ret;
         }
 
@@ -185,21 +185,21 @@ namespace Torretra.MWS.Server.Data
             int c = Count;
             int medium = c / 2;
             bool isAfterMedium;
-            string CmdText;
+            string cmdText;
             if (can_use_paging)
             {
                 int enough_records = cnt + from;
                 isAfterMedium = from > medium;
                 if ((enough_records > 1000) && (enough_records < c - 1000))
                 {
-                    CmdText = ComposeSqlForMiddleRecords(_fields + " from " + _sql_view + GetFullFilter(),
+                    cmdText = ComposeSqlForMiddleRecords(_fields + " from " + _sql_view + GetFullFilter(),
                         from, cnt, isAfterMedium);
                     client_paging = false;
                 }
                 else
                 {
                     int top_records = isAfterMedium ? c - from : enough_records;
-                    CmdText = "select top " + top_records + " " + _fields + " from " +
+                    cmdText = "select top " + top_records + " " + _fields + " from " +
                         _sql_view + GetFullFilter() +
                         " order by " +
                         ComposeSort(isAfterMedium);
@@ -209,11 +209,11 @@ namespace Torretra.MWS.Server.Data
             }
             else
             {
-                CmdText = "select " + _fields + " from " + _sql_view + GetFullFilter() + SortString;
+                cmdText = "select " + _fields + " from " + _sql_view + GetFullFilter() + SortString;
                 reversal = false;
                 client_paging = false;
             }
-            return CmdText;
+            return cmdText;
         }
 
         private DataTable GetDataTable(string sql, int from, int cnt, bool reversal, bool client_paging)
@@ -233,13 +233,13 @@ namespace Torretra.MWS.Server.Data
                 {
                     ds.Columns.Add(dr.GetName(i), dr.GetFieldType(i));
                 }
-                int jj = (client_paging ? 0 : from);
+                int recordIndex = (client_paging ? 0 : from);
                 if (reversal)
                     from = this.Count - from - cnt;
 
                 while (dr.Read())
                 {
-                    if (jj >= from)
+                    if (recordIndex >= from)
                     {
                         DataRow row = ds.NewRow();
                         for (int j = 0; j < dr.FieldCount; j++)
@@ -251,7 +251,7 @@ namespace Torretra.MWS.Server.Data
                         else
                             ds.Rows.Add(row);
                     }
-                    jj = jj + 1;
+                    recordIndex = recordIndex + 1;
                 }
                 dr.Close();
                 cn.Close();
@@ -439,9 +439,9 @@ namespace Torretra.MWS.Server.Data
                 cnt = _count - from;
 
             bool reversal, client_paging;
-            string SQLToUse = CreateFullSql(from, cnt, canUsePaging, out reversal, out client_paging);
+            string sqlToUse = CreateFullSql(from, cnt, canUsePaging, out reversal, out client_paging);
 
-            DataTable dt = GetDataTable(SQLToUse, from, cnt, reversal, client_paging);
+            DataTable dt = GetDataTable(sqlToUse, from, cnt, reversal, client_paging);
 
             return dt;
         }
