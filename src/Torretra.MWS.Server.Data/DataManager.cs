@@ -80,9 +80,7 @@ namespace Torretra.MWS.Server.Data
 			m_DataSet=new DataSet();
 			m_DataSet.Tables.CollectionChanging+=new CollectionChangeEventHandler(Collection_Changing);
 			m_DataSetCol=new DataSetsCollection();
-			m_DataSet=new DataSet();
             m_Timer = new Timer(new TimerCallback(OnTimer), null, 0, TimerInterval_ms);
-			m_DataManager=this;
             m_NewIDHelper = new NewIDHelper();
             this.m_ViewBuilder = new ViewBuilder();
 		}
@@ -134,7 +132,7 @@ namespace Torretra.MWS.Server.Data
         public IFolderTreeBuilder FolderTreeBuilderInstance { get { return FolderTreeBuilder.Instance; } }
         public IDataService GetDataService(string assemblyName, string typeName, string serviceName)
         {
-            return (AbstractDataService)((BaseNetFactory)dataServiceFactory).GetNetObjectCashed(assemblyName, typeName, serviceName);
+            return (AbstractDataService)dataServiceFactory.GetNetObjectCashed(assemblyName, typeName, serviceName);
         }
 
         #region Scalar values
@@ -372,13 +370,13 @@ namespace Torretra.MWS.Server.Data
 				RefreshSafeMode();
 				m_Connected=true;
 				
-				log.LogMsg(this,string.Format("Torretra.MWS.Server.Data.DataManager.Connected = TRUE"));
+				log.LogMsg(this,"Torretra.MWS.Server.Data.DataManager.Connected = TRUE");
 			}
 			catch(Exception e)
 			{
 				m_Connected=false;
 				
-				log.LogError(this,string.Format("Torretra.MWS.Server.Data.DataManager.Connected = FALSE"));
+				log.LogError(this,"Torretra.MWS.Server.Data.DataManager.Connected = FALSE");
 				log.LogException(this,e,false);
 				throw;
 			}
@@ -660,7 +658,7 @@ namespace Torretra.MWS.Server.Data
         }
         public bool FillDataTable(VDataTable vtable, string SQL)
         {
-            log.LogDebug(this, "Torretra.MWS.Server.Data.DataManager.FillDataTable(VDataTable, string SQL)" + vtable.TableName.ToString());
+            log.LogDebug(this, "Torretra.MWS.Server.Data.DataManager.FillDataTable(VDataTable, string SQL)" + vtable.TableName);
             bool res = false;
             SqlConnection con = GetSQLConnectionByTable(vtable.TableName);
             try{
@@ -676,7 +674,7 @@ namespace Torretra.MWS.Server.Data
 		{
 			try
 			{
-				log.LogDebug(this,"Torretra.MWS.Server.Data.DataManager.FillDataTable(VDataTable,string SQL,SqlConnection)"+vtable.TableName.ToString());
+				log.LogDebug(this,"Torretra.MWS.Server.Data.DataManager.FillDataTable(VDataTable,string SQL,SqlConnection)"+vtable.TableName);
                 vtable.PrimaryKey = null;
                 vtable.Columns.Clear();
                 vtable.Rows.Clear();
@@ -832,12 +830,7 @@ namespace Torretra.MWS.Server.Data
         }
 
         private Type VDataTableType() {
-            Type dataTableType = typeof(PortionedVDataTable);
-            if (dataTableType == null) {
-                object obj = new PortionedVDataTable();
-                dataTableType = obj.GetType();
-            }
-            return dataTableType;
+            return typeof(PortionedVDataTable);
         }
         
         public bool GetDataTable(string TableName, string SQL, out VDataTable vTable)
@@ -1057,7 +1050,7 @@ namespace Torretra.MWS.Server.Data
             if (svc == null)
                 return null;
             object obj = svc.GetData(parameters);
-            return (DataSet)(obj as DataSet);
+            return obj as DataSet;
         }
 
         #endregion // tabular Procedures able to request data
@@ -1316,7 +1309,7 @@ namespace Torretra.MWS.Server.Data
                     filter = additionalFilter;
                 name += "|" + additionalFilter.Trim();
             }
-            return (IClassDataProvider)((BaseNetFactory)this.dataProviderFactory).GetNetObjectCashed(
+            return (IClassDataProvider)this.dataProviderFactory.GetNetObjectCashed(
                                                     typeof(SqlDataProvider),
                                                      id,
                                                     name,
@@ -1525,7 +1518,6 @@ namespace Torretra.MWS.Server.Data
             string text = string.Format(" load object for class {0}", cv);
 
             DataSet dset = new DataSet();
-            dset.Clear();
             
             BaseObjectCommandSet cmdCol = GetCommandSetFactory.GetCommandSet(cv);
             
@@ -1554,15 +1546,7 @@ namespace Torretra.MWS.Server.Data
                              }
                          }
                         lastTable = tName;
-                        DataRow rid = id;
-                        if (i == 0)
-                        {
-                                cmdCol.CreateCommandSet(tName);
-                        }
-                        else
-                        {
-                                cmdCol.CreateCommandSet(tName);
-                        }
+                        cmdCol.CreateCommandSet(tName);
                         CommandSet cmds = (CommandSet)cmdCol.TablesWithCommands[tName];
                         if (cmds != null)
                         {
@@ -1570,7 +1554,7 @@ namespace Torretra.MWS.Server.Data
                             SqlConnection conSql = this.GetSQLConnectionByName(tCv.ConnectionName);
                             try
                             {
-                                SqlHelper.FillDataset(conSql, cmds.SelectCommand, dset, new string[] { tName }, rid);
+                                SqlHelper.FillDataset(conSql, cmds.SelectCommand, dset, new string[] { tName }, id);
                             	cmds.SelectCommand.Connection = null;
                             }
                             finally
@@ -2150,10 +2134,9 @@ namespace Torretra.MWS.Server.Data
                                                                                  }
                                                                              });
                                 }
-                                DataColumnChangeEventHandler h1 = h;
                                 if (!(baseobj is BaseObject))
                                 {
-                                    table.ColumnChanging += h1;
+                                    table.ColumnChanging += h;
                                 }
 
                                 try
@@ -2167,7 +2150,7 @@ namespace Torretra.MWS.Server.Data
                                 {
                                     if (!(baseobj is BaseObject))
                                     {
-                                        table.ColumnChanging -= h1;
+                                        table.ColumnChanging -= h;
                                     }
                                 }
                             }

@@ -169,8 +169,7 @@ where  device_no = 0 and (c.lang = {1} or (c.lang = 1033 and not exists(select 1
 							}
 						}
 
-						DataRow row;
-						row = SerializableDataRow.MakeSerializable(dataView[i].Row);
+						DataRow row = SerializableDataRow.MakeSerializable(dataView[i].Row);
 						row["fcttext"] = row["fcttext"].ToString().Trim();
 						IFolderTreeData folder = new FolderTreeData(row, folderNode);
 						hash[folderNode.ID.Trim()] = folder;
@@ -188,7 +187,7 @@ where  device_no = 0 and (c.lang = {1} or (c.lang = 1033 and not exists(select 1
 
 		#region Внутренние методы.
 		#region Работа с пользовательскими системными папками.
-		private void PrepareExternalNodes(Hashtable hash, ArrayList res, System.Collections.Hashtable folders,
+		private void PrepareExternalNodes(Hashtable hash, ArrayList res, Hashtable folders,
 			DataTable folderTable, int userId, string language)
 		{
 			int empClass = 0;
@@ -196,15 +195,14 @@ where  device_no = 0 and (c.lang = {1} or (c.lang = 1033 and not exists(select 1
 			if (value != null && value != DBNull.Value)
 				empClass = Convert.ToInt32(value);
 
-			foreach (System.Collections.DictionaryEntry entry in folders)
+			foreach (DictionaryEntry entry in folders)
 			{
 				if (entry.Key.ToString().StartsWith(NumberFormatInfo.CurrentInfo.NegativeSign))
 				{
 					FolderNode folderNode = entry.Value as FolderNode;
 					if (folderNode != null && empClass >= folderNode.AccessLevel)
 					{
-						DataRow row;
-						row = folderTable.NewRow();
+						DataRow row = folderTable.NewRow();
 						short languageNo;
 						row["lang"] = short.TryParse(language, out languageNo) ? (object)languageNo : DBNull.Value;
 						row["ID"] = Convert.ToInt32(entry.Key);

@@ -8,7 +8,7 @@ namespace Torretra.MWS.Server.Data
 {
     internal sealed class GlobalConnectionProvider : AbstractConnectionProvider
     {
-        public const System.String strDefaultConnectionName = "Connection_Default";
+        public const String strDefaultConnectionName = "Connection_Default";
 
         private String connectionString;
 

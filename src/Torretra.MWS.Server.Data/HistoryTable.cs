@@ -143,13 +143,11 @@ namespace Torretra.MWS.Server.Data
                                     break;
                                 case 231: // NVarchar
                                 case 239: // NChar
-                                    Int16 l1 = (Int16)((Int16)table.Rows[0]["length"]/2);
-                                    sbAdd.AppendFormat(" ({0})", l1);
+                                    sbAdd.AppendFormat(" ({0})", (Int16)table.Rows[0]["length"]/2);
                                     break;
                                 case 167: // Varchar
                                 case 175: // Char
-                                    Int16 l2 = (Int16)table.Rows[0]["length"];
-                                    sbAdd.AppendFormat(" ({0})", l2);
+                                    sbAdd.AppendFormat(" ({0})", (Int16)table.Rows[0]["length"]);
                                     break;
                             }
                             bNotFirst = true;

@@ -88,8 +88,7 @@ namespace Torretra.MWS.Server.Data
 		[MethodImpl(MethodImplOptions.Synchronized)]
 		static public int WriteToCach(int objectID, string className, string objectName, TypeAction tAction, SqlTransaction tran)
 		{
-			DataSet ds = null;
-			ds = ProtocolDataSet(tran);
+			DataSet ds = ProtocolDataSet(tran);
 			
 			DataTable dtTable = ds.Tables[0];
 			try

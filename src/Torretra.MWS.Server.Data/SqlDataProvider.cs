@@ -68,8 +68,7 @@ namespace Torretra.MWS.Server.Data
         #region Helper Methods
         private void CalcCount()
         {
-            int iCount = (int)Convert.ChangeType(DataManager.GetInstance().GetScalarValueForConnection(CreateCountSqlCmd(), _connection_name), typeof(Int32));
-            _count = iCount;
+            _count = (int)Convert.ChangeType(DataManager.GetInstance().GetScalarValueForConnection(CreateCountSqlCmd(), _connection_name), typeof(Int32));
         }
 
         private void OnDataChanged()
@@ -134,7 +133,7 @@ namespace Torretra.MWS.Server.Data
 
                 flt1 +
 
-                ((flt1_isnotempty && (flt2_isnotempty == true)) ?
+                ((flt1_isnotempty && flt2_isnotempty) ?
                 ") and (" :
                 string.Empty) +
 
@@ -223,7 +222,7 @@ namespace Torretra.MWS.Server.Data
 
         private DataTable GetDataTable(string sql, int from, int cnt, bool reversal, bool client_paging, SqlParameter[] parameters)
         {
-            DataTable ds = new DataTable(_class_name);
+            DataTable dt = new DataTable(_class_name);
 
             using (SqlConnection cn = DataManager.GetInstance().GetSQLConnectionByName(_connection_name))
             {
@@ -231,7 +230,7 @@ namespace Torretra.MWS.Server.Data
                 int i;
                 for (i = 0; i < dr.FieldCount; i++)
                 {
-                    ds.Columns.Add(dr.GetName(i), dr.GetFieldType(i));
+                    dt.Columns.Add(dr.GetName(i), dr.GetFieldType(i));
                 }
                 int recordIndex = (client_paging ? 0 : from);
                 if (reversal)
@@ -241,15 +240,15 @@ namespace Torretra.MWS.Server.Data
                 {
                     if (recordIndex >= from)
                     {
-                        DataRow row = ds.NewRow();
+                        DataRow row = dt.NewRow();
                         for (int j = 0; j < dr.FieldCount; j++)
                         {
                             row[j] = dr.IsDBNull(j) ? DBNull.Value : dr.GetValue(j);
                         }
                         if (reversal)
-                            ds.Rows.InsertAt(row, 0);
+                            dt.Rows.InsertAt(row, 0);
                         else
-                            ds.Rows.Add(row);
+                            dt.Rows.Add(row);
                     }
                     recordIndex = recordIndex + 1;
                 }
@@ -257,7 +256,7 @@ namespace Torretra.MWS.Server.Data
                 cn.Close();
             }
 
-            return ds;
+            return dt;
         }
 
         private DataTable GetDataTable(string sql, SqlParameter[] parameters)

@@ -55,7 +55,6 @@ namespace Torretra.MWS.Server.Data
 
             // fill in data table using name of the view
             DataSet ds = new DataSet(from);
-            DataTable dt = new DataTable(from);
             SqlConnection cn = m_DataManager.GetSQLConnectionByName(view.ConnectionName);
             try
             {
