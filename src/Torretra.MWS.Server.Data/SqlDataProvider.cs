@@ -93,10 +93,8 @@ namespace Torretra.MWS.Server.Data
             string flt = string.Empty;
             for (i = 0; (i < _key_fields.Length) && (i < keys.Length); i++)
             {
-                if ((i > 0) && (flt.Length > 0) && (keys[i] != null) && (keys[i] != DBNull.Value))
-                    flt += " and ";
                 if ((keys[i] != null) && (keys[i] != DBNull.Value))
-                    flt += string.Concat(_key_fields[i], "=@fld", i.ToString());
+                    flt += string.Concat((flt.Length > 0) ? " and " : "", _key_fields[i], "=@fld", i.ToString());
             }
 
             string sql = "select " + _fields + " from " + _sql_view + GetFilter(GetFilter(_sql_row_filter, AdaptRowFilterToSql(_row_filter), false), flt);
