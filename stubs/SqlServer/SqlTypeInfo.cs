@@ -46,7 +46,7 @@ namespace SqlServerStandIn
 				name = alias;
 			if (!Types.ContainsKey(name))
 				return null;
-			if (args != null && Types[name].Bytes == 16 && name != "uniqueidentifier")
+			if (args != null && (name == "text" || name == "ntext" || name == "image"))
 				throw new SqlError(2716, "Cannot specify a column width on data type " + name + ".");
 			var t = new SqlTypeInfo { Name = name };
 			string[] parts = args?.Split(',');
